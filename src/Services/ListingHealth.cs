@@ -24,7 +24,7 @@ public static class ListingHealth
 
         // Block: can't list without a visual.
         bool hasFront = card.Images.Any(i =>
-            i.Side == ImageSide.Front && (File.Exists(i.FilePath) || !string.IsNullOrWhiteSpace(i.PublicUrl)));
+            i.Side == CardSide.Front && (File.Exists(i.FilePath) || !string.IsNullOrWhiteSpace(i.PublicUrl)));
         // A front counts if its local file exists or it already has a public URL, so a deleted
         // local file still passes once uploaded.
         if (!hasFront) issues.Add(new HealthIssue(HealthSeverity.Block, HealthCode.NoFrontImage));

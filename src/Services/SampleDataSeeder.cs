@@ -73,9 +73,9 @@ public static class SampleDataSeeder
 
             // give some cards a listing to show the Listings screen
             var st = new[] { ListingStatus.Paused, ListingStatus.Error, ListingStatus.Published, ListingStatus.Auction, ListingStatus.Shipped }[i % 5];
-            // None of the five statuses in the array is None, so every sample card gets a listing;
-            // the check only takes effect if None is added to the array.
-            if (st != ListingStatus.None)
+            // None of the five statuses in the array is NotListed, so every sample card gets a listing;
+            // the check only takes effect if NotListed is added to the array.
+            if (st != ListingStatus.NotListed)
             {
                 // Index i % 5 pairs each status with a duration: card 0 Paused with GTC, card 1
                 // Error with Days_7, and so on.

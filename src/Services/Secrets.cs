@@ -55,3 +55,32 @@ public static partial class Secrets
         catch { return stored; }
     }
 }
+
+public static partial class Secrets
+{
+    [DllImport("kernel32.dll")]
+    private static extern IntPtr LocalFree(IntPtr hMem);
+
+    /// <summary>DPAPI protect/unprotect for the current user; null when DPAPI fails.</summary>
+    private static byte[]? Transform(byte[] data, bool protect)
+    {
+        var input = new DATA_BLOB { cbData = data.Length, pbData = Marshal.AllocHGlobal(data.Length) };
+        var output = new DATA_BLOB();
+        try
+        {
+            Marshal.Copy(data, 0, input.pbData, data.Length);
+            var ok = protect
+                ? CryptProtectData(ref input, "", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, ref output)
+                : CryptUnprotectData(ref input, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, CRYPTPROTECT_UI_FORBIDDEN, ref output);
+            if (!ok) return null;
+            var result = new byte[output.cbData];
+            Marshal.Copy(output.pbData, result, 0, output.cbData);
+            return result;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(input.pbData);
+            if (output.pbData != IntPtr.Zero) LocalFree(output.pbData);
+        }
+    }
+}

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Windows;
-using CardScanSeller.Capture;
 using CardScanSeller.Data;
-using CardScanSeller.Hardware;
 using CardScanSeller.Images;
 using CardScanSeller.Models;
 using CardScanSeller.Services;
