@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 namespace CardScanSeller.Services;
 
 /// <summary>Backup, restore and reset of the whole catalogue (database, images, settings).</summary>
-public static class CatalogIo
+public static partial class CatalogIo
 {
     /// <summary>Writes the database, the images and config.json into one ZIP.</summary>
     public static void BackupZip(string zipPath)

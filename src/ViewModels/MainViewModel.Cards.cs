@@ -50,7 +50,19 @@ public partial class MainViewModel
     public decimal StaleValue => Stale.Sum(c => c.Price * c.Quantity);
 
     private bool CanRunHeavy() => throw new NotImplementedException("JOBS § C");
-    private void OnPageChanged() => throw new NotImplementedException("JOBS § C");
+    /// <summary>Refreshes the collections of the page being shown.</summary>
+    private void OnPageChanged()
+    {
+        switch (CurrentPage)
+        {
+            case "Cards": case "Grid": ApplyFilter(); break;
+            case "Scan": RefreshScanHistory(); break;
+            case "Listings": RefreshListings(); break;
+            case "Location": RefreshLocation(); break;
+            case "Messages": RefreshMessages(); break;
+            case "Sales": RefreshSales(); break;
+        }
+    }
     private void SaveCard() => throw new NotImplementedException("JOBS § C");
     private void SaveAllGrid() => throw new NotImplementedException("JOBS § C");
     private void Undo() => throw new NotImplementedException("JOBS § C");

@@ -25,4 +25,5 @@ public partial class MainViewModel
     private static void ClearDeletedListing(Listing? listing, bool ebayEndFailed, bool telleroDelistFailed) => throw new NotImplementedException("JOBS § E");
     private void RefreshPendingEndBanner() => throw new NotImplementedException("JOBS § E");
     private Task RetryPendingTakedowns() => throw new NotImplementedException("JOBS § E");
+    private void RefreshListings() => throw new NotImplementedException("JOBS § E");
 }

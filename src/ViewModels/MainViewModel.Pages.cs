@@ -34,4 +34,7 @@ public partial class MainViewModel
     private void Restore() => throw new NotImplementedException("JOBS § G");
     private Task UpdateNow() => throw new NotImplementedException("JOBS § G");
     private Task CheckUpdateManual() => throw new NotImplementedException("JOBS § G");
+    private void RefreshLocation() => throw new NotImplementedException("JOBS § G");
+    private void RefreshMessages() => throw new NotImplementedException("JOBS § G");
+    private void RefreshSales() => throw new NotImplementedException("JOBS § G");
 }

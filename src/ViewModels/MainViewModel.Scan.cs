@@ -13,4 +13,5 @@ public partial class MainViewModel
     private void DoCurrentStep() => throw new NotImplementedException("JOBS § D");
     private void DoStepSecondary() => throw new NotImplementedException("JOBS § D");
     private void PullToEdit(IEnumerable<Card> cards) => throw new NotImplementedException("JOBS § D");
+    private void RefreshScanHistory() => throw new NotImplementedException("JOBS § D");
 }
