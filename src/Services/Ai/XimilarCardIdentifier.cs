@@ -36,7 +36,8 @@ namespace CardScanSeller.Services.Ai
                 if (!resp.IsSuccessStatusCode)
                     return new CardIdentification { Provider = DisplayName, Error = $"Ximilar {(int)resp.StatusCode}: {respJson}" };
 
-                var obj = JsonNode.Parse(respJson)?["records"]?[0]?["_objects"]?[0];
+                // FirstOrDefault, not [0]: a reply with no detected card has an empty "_objects" list.
+                var obj = JsonNode.Parse(respJson)?["records"]?.AsArray().FirstOrDefault()?["_objects"]?.AsArray().FirstOrDefault();
                 var best = obj?["_identification"]?["best_match"];
                 if (best == null)
                     return new CardIdentification { Provider = DisplayName, Raw = respJson, Error = "Ximilar found no matching card." };
