@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Input;
+using CardScanSeller.ViewModels;
 
 namespace CardScanSeller.Views;
 
@@ -8,4 +10,20 @@ public partial class MainWindow : Window
     public static readonly string[] Pages = { "Cards", "Grid", "Scan", "Listings", "Location", "Messages", "Sales", "Templates" };
 
     public MainWindow() => InitializeComponent();
+
+    private MainViewModel Vm => (MainViewModel)DataContext;
+
+    // FindBySku is a method, not a command, so the SKU box calls it from here.
+    private void FindSku_Click(object sender, RoutedEventArgs e) => Vm.FindBySku(SkuBox.Text);
+
+    // A barcode scanner types the SKU and ends with Enter.
+    private void SkuBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) Vm.FindBySku(SkuBox.Text);
+    }
+
+    // A TreeView's SelectedItem cannot be bound, so the chosen node is handed over here. dynamic
+    // because SelectedLocationNode comes with the Location page job; once merged it can be typed.
+    private void LocationTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        => ((dynamic)Vm).SelectedLocationNode = e.NewValue as LocationNode;
 }
