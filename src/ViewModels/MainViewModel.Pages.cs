@@ -61,17 +61,12 @@ public partial class MainViewModel
     {
         var o = App.Settings.Current.Ebay;
         // Each list gets the defaults once, on first use; a list the user emptied on purpose stays empty.
-        if (EditingTellero && !o.WebsiteDescriptionBlocksInitialized)
+        if (EditingTellero ? !o.WebsiteDescriptionBlocksInitialized : !o.DescriptionBlocksInitialized)
         {
-            o.WebsiteDescriptionBlocks = DescriptionBlock.Defaults();
-            o.WebsiteDescriptionBlocksInitialized = true;
-            App.Settings.Save();
-        }
-        else if (!EditingTellero && !o.DescriptionBlocksInitialized)
-        {
-            o.DescriptionBlocks = DescriptionBlock.Defaults();
-            o.DescriptionBlocksInitialized = true;
-            App.Settings.Save();
+            if (EditingTellero) { o.WebsiteDescriptionBlocks = DescriptionBlock.Defaults(); o.WebsiteDescriptionBlocksInitialized = true; }
+            else { o.DescriptionBlocks = DescriptionBlock.Defaults(); o.DescriptionBlocksInitialized = true; }
+            try { App.Settings.Save(); }
+            catch (Exception ex) { StatusText = LF("Mv_Failed", ex.Message); }
         }
         ListingBlocks.Clear();
         foreach (var b in EditingTellero ? o.WebsiteDescriptionBlocks : o.DescriptionBlocks)
