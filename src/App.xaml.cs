@@ -46,7 +46,12 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        _mutex = new Mutex(true, "CardScanSeller.SingleInstance", out var first);
+        // A restart (restore, data move, update) starts the new process while the old one exits,
+        // so the guard waits a few seconds for the old instance to release it.
+        _mutex = new Mutex(false, "CardScanSeller.SingleInstance");
+        bool first;
+        try { first = _mutex.WaitOne(TimeSpan.FromSeconds(5)); }
+        catch (AbandonedMutexException) { first = true; }
         if (!first) { _mutex = null; Shutdown(); return; }
 
         AppPaths.EnsureCreated();
