@@ -17,6 +17,7 @@ public partial class MainViewModel
             GalleryImages.Clear();
             if (value != null) foreach (var i in value.Images) GalleryImages.Add(i);
             RefreshSportSuggestions();
+            OnPropertyChanged(nameof(CurrentStep));
         }
     }
     private Card? _selectedCard;
