@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using OpenCvSharp;
+using CardScanSeller.Services;
 
 namespace CardScanSeller.Images;
 
@@ -18,9 +19,19 @@ public static class ImageFiles
     /// <summary>Writes the image as a JPEG in the images folder under a new unique name; returns its path.</summary>
     public static string SaveJpeg(Mat image, string namePrefix)
     {
-        Directory.CreateDirectory(Services.AppPaths.ImagesDirectory);
-        var path = Path.Combine(Services.AppPaths.ImagesDirectory, $"{namePrefix}_{DateTime.Now:yyyyMMddHHmmssfff}.jpg");
-        Cv2.ImWrite(path, image, new ImageEncodingParam(ImwriteFlags.JpegQuality, 92));
+        Directory.CreateDirectory(AppPaths.ImagesDirectory);
+        var path = Path.Combine(AppPaths.ImagesDirectory, $"{namePrefix}_{DateTime.Now:yyyyMMddHHmmssfff}.jpg");
+        // Encoded in memory: OpenCV's own file writing fails on non-ASCII paths on Windows.
+        File.WriteAllBytes(path, image.ImEncode(".jpg", new ImageEncodingParam(ImwriteFlags.JpegQuality, 92)));
         return path;
+    }
+
+    /// <summary>Crops the card out of a scanned or imported page and saves it as a JPEG. When no card
+    /// is found the whole page is kept (Cropped false), so the image is never lost.</summary>
+    public static (string Path, int Width, int Height, bool Cropped) SaveCropped(ImageProcessingService imaging, Mat page, string namePrefix)
+    {
+        var crop = imaging.AutoCrop(page);
+        using var img = crop.Image;
+        return (SaveJpeg(img, namePrefix), img.Width, img.Height, crop.Success);
     }
 }

@@ -30,6 +30,7 @@ public partial class MainViewModel : ObservableObject
     {
         // Every command built here is gated by the same CanRunHeavy predicate and is recorded in
         // _heavyCommands, so they are enabled and disabled together.
+        f = RunsHeavy(f);
         var c = new AsyncRelayCommand(f, CanRunHeavy);
         _heavyCommands.Add(c);
         return c;
@@ -316,6 +317,7 @@ public partial class MainViewModel : ObservableObject
         // clear the bound selection.
         var keep = _selectedCard;
         Cards.ReplaceAll(q); // single notification instead of per-card churn
+        GridCards.ReplaceAll(Cards);
         // The previous card stays selected if it survived the filter. Otherwise the first visible
         // card is selected, or null when nothing matches.
         if (keep != null && Cards.Contains(keep)) SelectedCard = keep;
