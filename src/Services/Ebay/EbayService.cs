@@ -707,7 +707,7 @@ public class EbayService
         // object so they post "{}".
         if (body != null) req.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
 
-        if (languageHeader) req.Headers.TryAddWithoutValidation("Content-Language", "en-US");
+        if (languageHeader) req.Content?.Headers.TryAddWithoutValidation("Content-Language", "en-US");
 
         HttpResponseMessage resp = await _http.SendAsync(req, ct);
         string respBody = await resp.Content.ReadAsStringAsync(ct);
