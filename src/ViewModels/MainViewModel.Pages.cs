@@ -52,9 +52,6 @@ public partial class MainViewModel
     // The release found by the last check; UpdateNow installs it (or checks again when none is kept).
     private UpdateService.UpdateInfo? _pendingUpdate;
 
-    private static void OpenInBrowser(string target) =>
-        Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
-
     // --- Templates ---
 
     private void LoadBlocks()

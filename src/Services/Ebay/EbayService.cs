@@ -852,15 +852,12 @@ public class EbayService
                 // Line items without a SKU cannot be matched to a local card, so they are skipped.
                 if (string.IsNullOrWhiteSpace(sku)) continue;
 
-                // A missing, unparsable or non-positive quantity counts as 1, so a line item never
-                // reports zero units.
-                int qty = int.TryParse(li?["quantity"]?.ToString(), out int q) && q > 0 ? q : 1;
-                decimal unitPrice = decimal.TryParse(li?["lineItemCost"]?["value"]?.ToString(),
+                decimal lineCost = decimal.TryParse(li?["lineItemCost"]?["value"]?.ToString(),
                     System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal lp) ? lp : 0m;
-                // Line total prefers the unit cost times quantity, e.g. 12.50 × 2 = 25.00. When no
-                // unit cost parses, the order total is used only if the order has a single line
+                // eBay's lineItemCost is already the line's total (unit price × quantity). When it
+                // does not parse, the order total is used only if the order has a single line
                 // item; otherwise 0, so an order total is never counted twice across several SKUs.
-                decimal lineTotal = unitPrice > 0 ? unitPrice * qty : lineItems.Count == 1 ? total : 0m;
+                decimal lineTotal = lineCost > 0 ? lineCost : lineItems.Count == 1 ? total : 0m;
 
                 result.Orders.Add(new EbayOrderInfo
                 {
