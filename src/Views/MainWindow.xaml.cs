@@ -22,8 +22,7 @@ public partial class MainWindow : Window
         if (e.Key == Key.Enter) Vm.FindBySku(SkuBox.Text);
     }
 
-    // A TreeView's SelectedItem cannot be bound, so the chosen node is handed over here. dynamic
-    // because SelectedLocationNode comes with the Location page job; once merged it can be typed.
+    // A TreeView's SelectedItem cannot be bound, so the chosen node is handed over here.
     private void LocationTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
-        => ((dynamic)Vm).SelectedLocationNode = e.NewValue as LocationNode;
+        => Vm.SelectedLocationNode = e.NewValue as LocationNode;
 }
