@@ -59,7 +59,7 @@ public partial class MainViewModel
         string? error;
         try { error = await PublishOne(card); }
         catch (Exception ex) { error = ex.Message; }
-        if (!SaveGraph(card)) error ??= StatusText;
+        if (!SaveCards(new[] { card })) error ??= StatusText;
         return error;
     }
 
@@ -108,14 +108,6 @@ public partial class MainViewModel
         card.Status = CardStatus.Listed;
         card.OnEbay = true;
         return null;
-    }
-
-    /// <summary>Writes the untracked card with its images and listing (a new listing is added).</summary>
-    private bool SaveGraph(Card card)
-    {
-        using var db = new AppDbContext();
-        db.Cards.Update(card);
-        return TrySave(db);
     }
 
     private void RefreshViews()
@@ -168,7 +160,7 @@ public partial class MainViewModel
             l.Status = ListingStatus.Ended;
             l.UpdatedUtc = card.UpdatedUtc = DateTime.UtcNow;
             card.OnEbay = false;
-            if (!SaveGraph(card)) return;
+            if (!SaveCards(new[] { card })) return;
             ActivityLogger.Log(ActivityType.Ebay, "eBay listing ended", card.DisplayTitle, "Ended", card.Id);
             StatusText = LF("Eb_Ended", card.DisplayTitle);
             RefreshViews();
@@ -206,7 +198,7 @@ public partial class MainViewModel
             }
             card.Listing.Status = ListingStatus.Shipped;
             card.Listing.UpdatedUtc = card.UpdatedUtc = DateTime.UtcNow;
-            if (!SaveGraph(card)) return;
+            if (!SaveCards(new[] { card })) return;
             ActivityLogger.Log(ActivityType.Sale, "Tracking uploaded", $"{card.DisplayTitle} · {carrier} {number}", "Shipped", card.Id);
             StatusText = LF("Eb_Shipped", card.DisplayTitle);
             RefreshViews();

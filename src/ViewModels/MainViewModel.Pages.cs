@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -11,6 +10,7 @@ using CardScanSeller.Localization;
 using CardScanSeller.Services;
 using CardScanSeller.Services.Ebay;
 using CardScanSeller.Services.Website;
+using CardScanSeller.Views;
 
 namespace CardScanSeller.ViewModels;
 
@@ -369,23 +369,23 @@ public partial class MainViewModel
         catch (Exception ex) { StatusText = LF("Mv_RestoreFailed", ex.Message); return; }
         MessageBox.Show(L("Mv_RestoreDone"), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Information);
         // Restart as the settings' Data section does: the restored settings and catalogue load fresh.
-        try
-        {
-            if (!string.IsNullOrEmpty(Environment.ProcessPath))
-                Process.Start(new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = true });
-        }
-        catch { }
-        Application.Current.Shutdown();
+        SettingsWindow.RestartApp();
     }
 
     // --- Updates ---
 
-    private async Task CheckUpdateManual()
+    /// <summary>The start-up and the manual check: the release found is kept for UpdateNow and shown in the banner.</summary>
+    private async Task FindUpdate()
     {
-        StatusText = L("Upd_Checking");
         // CheckAsync never throws: null is "nothing newer" (or unreachable).
         _pendingUpdate = await _updater.CheckAsync(App.Website.ShopUrl);
         UpdateBanner = _pendingUpdate == null ? "" : LF("Upd_Available", _pendingUpdate.Version);
+    }
+
+    private async Task CheckUpdateManual()
+    {
+        StatusText = L("Upd_Checking");
+        await FindUpdate();
         StatusText = _pendingUpdate == null ? LF("Upd_UpToDate", UpdateService.CurrentVersion) : UpdateBanner;
     }
 
@@ -393,8 +393,6 @@ public partial class MainViewModel
     {
         try
         {
-            // The banner may come from the start-up check, which keeps no UpdateInfo here.
-            _pendingUpdate ??= await _updater.CheckAsync(App.Website.ShopUrl);
             if (_pendingUpdate == null)
             {
                 UpdateBanner = "";

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
@@ -128,24 +127,6 @@ public partial class MainViewModel
     private static ImageSource? ThumbOf(string path) =>
         new CardImageThumbConverter().Convert(new CardImage { FilePath = path }, typeof(ImageSource), null!, CultureInfo.InvariantCulture) as ImageSource;
 
-    /// <summary>Applies a change to the stored card and, once saved, to the card in memory.</summary>
-    private bool ApplyAndSave(Card card, Action<Card> change)
-    {
-        using (var db = new AppDbContext())
-        {
-            var live = db.Cards.FirstOrDefault(c => c.Id == card.Id);
-            if (live == null) return false;
-            change(live);
-            live.UpdatedUtc = DateTime.UtcNow;
-            if (!TrySave(db)) return false;
-        }
-        change(card);
-        card.UpdatedUtc = DateTime.UtcNow;
-        // Same instance: the editor's bindings read the card again.
-        if (card == _selectedCard) { OnPropertyChanged(nameof(SelectedCard)); OnPropertyChanged(nameof(CurrentStep)); }
-        return true;
-    }
-
     private async Task RunQueueAsync()
     {
         _cancelPipeline = false;
@@ -167,7 +148,7 @@ public partial class MainViewModel
                     var sku = string.IsNullOrWhiteSpace(card.Sku) ? SkuGenerator.Generate(card, _all.Select(c => c.Sku), 1) : card.Sku;
                     // Only a draft becomes Ready: a listed card pulled back into the queue keeps its status.
                     var ready = card.Status == CardStatus.Draft && ListingHealth.CanList(card, false);
-                    ApplyAndSave(card, c => { c.Sku = sku; if (ready) c.Status = CardStatus.ReadyToList; });
+                    EditCard(card.Id, c => { c.Sku = sku; if (ready) c.Status = CardStatus.ReadyToList; });
                 }
                 items.Add(new ActivityItem
                 {
@@ -203,7 +184,7 @@ public partial class MainViewModel
                 StatusText = LF("Ai_Failed", r.Error ?? "");
                 return null;
             }
-            if (!ApplyAndSave(card, c => FillFrom(c, r))) return null;
+            if (!EditCard(card.Id, c => FillFrom(c, r))) return null;
             ActivityLogger.Log(ActivityType.Ai, "AI identified", $"{card.DisplayTitle} · {r.Provider} · {r.Confidence:P0}", "OK", card.Id);
             StatusText = LF("Ai_Filled", card.DisplayTitle, r.Confidence);
             return r.Confidence;
@@ -251,7 +232,7 @@ public partial class MainViewModel
         {
             var s = await App.Website.SuggestPriceAsync(card);
             if (!s.Success) { StatusText = LF("Price_Failed", s.Error ?? ""); return; }
-            if (ApplyAndSave(card, c =>
+            if (EditCard(card.Id, c =>
                 {
                     c.AiValueLow = s.Low; c.AiValueMed = s.Median; c.AiValueHigh = s.High;
                     if (c.Price == 0) c.Price = s.Median;
@@ -268,8 +249,7 @@ public partial class MainViewModel
         if (ebay == null) { StatusText = L("Comps_NoTerms"); return; }
         try
         {
-            Process.Start(new ProcessStartInfo(
-                SoldComps.HundredThirtyPointUrl + "?ebay_url_overwrite=" + Uri.EscapeDataString(ebay)) { UseShellExecute = true });
+            OpenInBrowser(SoldComps.HundredThirtyPointUrl + "?ebay_url_overwrite=" + Uri.EscapeDataString(ebay));
         }
         catch (Exception ex) { StatusText = LF("Comps_Failed", ex.Message); }
     }
@@ -303,7 +283,7 @@ public partial class MainViewModel
     private void PullToEdit(IEnumerable<Card> cards)
     {
         var list = cards.ToList();
-        var pulled = list.Count(c => ApplyAndSave(c, x => x.InQueue = true));
+        var pulled = list.Count(c => EditCard(c.Id, x => x.InQueue = true));
         ApplyFilter();
         RaiseCounts();
         CurrentPage = "Cards";

@@ -25,7 +25,7 @@ public partial class MainViewModel
         try
         {
             var blocks = ListingHealth.Check(card, true).Where(i => i.Severity == HealthSeverity.Block).ToList();
-            if (blocks.Count > 0) { StatusText = LF("Web_NotReady", string.Join(", ", blocks.Select(i => i.Code))); return; }
+            if (blocks.Count > 0) { StatusText = LF("Web_NotReady", string.Join(", ", blocks.Select(i => L("Health_" + i.Code)))); return; }
             StatusText = LF("Web_Publishing", card.DisplayTitle);
 
             var sku = card.Sku;
@@ -231,6 +231,8 @@ public partial class MainViewModel
 
     private async void StartAutoSync()
     {
+        // Deleted cards still live on a channel are shown from the start.
+        RefreshPendingEndBanner();
         // Headless runs (tests, --shoot) have no dispatcher to tick on and stay off the network.
         if (Application.Current?.Dispatcher == null ||
             Environment.GetCommandLineArgs().Any(a => a.StartsWith("--shoot", StringComparison.OrdinalIgnoreCase)))
@@ -238,13 +240,7 @@ public partial class MainViewModel
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
         timer.Tick += async (_, _) => await AutoSync();
         timer.Start();
-        try
-        {
-            // CheckAsync gives null on any failure or when nothing newer is published.
-            if (await _updater.CheckAsync(App.Website.ShopUrl) is { } update)
-                UpdateBanner = LF("Upd_Available", update.Version);
-        }
-        catch (Exception ex) { StatusText = LF("Web_Failed", ex.Message); }
+        await FindUpdate();
     }
 
     private async Task AutoSync()
@@ -382,6 +378,8 @@ public partial class MainViewModel
             mem.Listing ??= saved.Listing;
             edit(mem);
             mem.UpdatedUtc = saved.UpdatedUtc;
+            // Same instance: the editor's bindings read the card again.
+            if (mem == _selectedCard) { OnPropertyChanged(nameof(SelectedCard)); OnPropertyChanged(nameof(CurrentStep)); }
         }
         return true;
     }

@@ -864,7 +864,7 @@ public partial class SettingsWindow : Window
         RestartApp();
     }
 
-    private static void RestartApp()
+    internal static void RestartApp()
     {
         try
         {
