@@ -174,7 +174,7 @@ public class EbayServiceTests
                 {"orders":[
                   {"orderId":"1","pricingSummary":{"total":{"value":"30.00"}},"orderFulfillmentStatus":"FULFILLED",
                    "buyer":{"username":"bob"},"creationDate":"2026-03-01T10:00:00.000Z",
-                   "lineItems":[{"sku":"A","quantity":1,"lineItemCost":{"value":"12.50"}},{"sku":"B"},{"quantity":1}]},
+                   "lineItems":[{"sku":"A","quantity":2,"lineItemCost":{"value":"25.00"}},{"sku":"B"},{"quantity":1}]},
                   {"orderId":"2","pricingSummary":{"total":{"value":"9.99"}},"lineItems":[{"sku":"C"}]}]}
                 """));
         var local = new List<Card> { new() { Sku = "a" }, new() { Sku = "C" }, new() { Sku = "Z" }, new() };
@@ -184,8 +184,8 @@ public class EbayServiceTests
         Assert.Equal((3, 2), (r.ActiveOnEbay, r.Reconciled));
         Assert.Equal("PUBLISHED", r.OfferStatusBySku["B"]);
         Assert.Equal("ENDED", r.OfferStatusBySku["c"]);
-        // Unit cost wins; a lone line item without one takes the order total; several without one get 0.
-        Assert.Equal(new[] { ("A", 12.50m), ("B", 0m), ("C", 9.99m) }, r.Orders.Select(o => (o.Sku, o.Total)));
+        // The line cost (already × quantity) wins; a lone line item without one takes the order total; several without one get 0.
+        Assert.Equal(new[] { ("A", 25.00m), ("B", 0m), ("C", 9.99m) }, r.Orders.Select(o => (o.Sku, o.Total)));
         var a = r.Orders[0];
         Assert.Equal(("1", "bob", "FULFILLED", new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc)),
             (a.OrderId, a.BuyerUsername, a.FulfillmentStatus, a.SoldUtc!.Value));
