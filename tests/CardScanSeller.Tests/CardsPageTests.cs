@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using OpenCvSharp;
 using CardScanSeller.Images;
 using CardScanSeller.Services;
@@ -29,11 +28,9 @@ public class CardsPageTests
         Assert.Equal("BAS-1989-UPPER-000004", BoxSpot.NewSku(loose, all));
     }
 
-    [Fact]
+    [OpenCvFact]
     public void SaveCropped_cuts_the_card_out_of_the_page_and_saves_it()
     {
-        // OpenCvSharp's native runtime is only shipped for linux-x64 here: nothing to test elsewhere.
-        if (RuntimeInformation.ProcessArchitecture != Architecture.X64) return;
         using var page = new Mat(1000, 1200, MatType.CV_8UC3, new Scalar(30, 30, 30));
         Cv2.Rectangle(page, new Rect(400, 200, 250, 350), new Scalar(225, 225, 225), -1);
 

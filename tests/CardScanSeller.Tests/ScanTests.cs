@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using CardScanSeller.Services;
 using CardScanSeller.Services.Scanner;
 using OpenCvSharp;
@@ -24,11 +23,9 @@ public class ScanTests
         Assert.Equal(new[] { (dev[0], (ScannedPage?)dev[1]), (dev[2], dev[3]), (dev[4], null) }, byDevice);
     }
 
-    [Fact]
+    [OpenCvFact]
     public void AutoCropMultipleFindsEveryCardOfAPageInReadingOrder()
     {
-        // OpenCvSharp's native runtime is only packaged for linux-x64 here.
-        if (RuntimeInformation.ProcessArchitecture != Architecture.X64) return;
         // Five portrait cards and one lying on its side, in two rows on a light bed.
         using var page = new Mat(1100, 1400, MatType.CV_8UC3, new Scalar(225, 225, 225));
         var cards = new[] { new Rect(100, 80, 280, 390), new Rect(500, 80, 280, 390), new Rect(900, 80, 280, 390),

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -44,5 +45,15 @@ internal class StubHandler : HttpMessageHandler
         var body = request.Content == null ? "" : await request.Content.ReadAsStringAsync(ct);
         Calls.Add((request, body));
         return _answer(request, body);
+    }
+}
+
+/// <summary>A test that needs OpenCvSharp's native runtime, which is served for linux-x64 only: skipped elsewhere.</summary>
+public sealed class OpenCvFactAttribute : FactAttribute
+{
+    public OpenCvFactAttribute()
+    {
+        if (!OperatingSystem.IsLinux() || RuntimeInformation.ProcessArchitecture != Architecture.X64)
+            Skip = "OpenCvSharp's native runtime is served for linux-x64 only.";
     }
 }
