@@ -365,10 +365,7 @@ public partial class MainViewModel
         {
             // The same fields as the Cards page search.
             var s = ListingSearch.Trim();
-            q = q.Where(c =>
-                Contains(c.Player, s) || Contains(c.Team, s) || Contains(c.SetName, s) ||
-                Contains(c.Sku, s) || Contains(c.Category, s) || Contains(c.Year, s) ||
-                Contains(c.CardNumber, s) || Contains(c.BoxLocation, s));
+            q = q.Where(c => MatchesSearch(c, s));
         }
         // The range is in local calendar days, both ends included; a card never published is outside it.
         if (ListingsFrom is { } from) q = q.Where(c => c.Listing?.PublishedUtc?.ToLocalTime().Date >= from.Date);

@@ -301,10 +301,7 @@ public partial class MainViewModel : ObservableObject
             // The search is trimmed and matched as a case-insensitive substring across eight
             // fields. For example, "ma" matches both "Mantle" and "Thomas".
             var s = SearchText.Trim();
-            q = q.Where(c =>
-                Contains(c.Player, s) || Contains(c.Team, s) || Contains(c.SetName, s) ||
-                Contains(c.Sku, s) || Contains(c.Category, s) || Contains(c.Year, s) ||
-                Contains(c.CardNumber, s) || Contains(c.BoxLocation, s));
+            q = q.Where(c => MatchesSearch(c, s));
         }
 
         // The tick filters combine with AND, so each one narrows the result further.
@@ -324,6 +321,11 @@ public partial class MainViewModel : ObservableObject
         else if (!Cards.Contains(_selectedCard))
             SelectedCard = Cards.FirstOrDefault();
     }
+
+    private static bool MatchesSearch(Card c, string s) =>
+        Contains(c.Player, s) || Contains(c.Team, s) || Contains(c.SetName, s) ||
+        Contains(c.Sku, s) || Contains(c.Category, s) || Contains(c.Year, s) ||
+        Contains(c.CardNumber, s) || Contains(c.BoxLocation, s);
 
     /// <summary>
     /// A null field never matches. Comparison ignores case, so "psa" finds "PSA".
