@@ -263,8 +263,9 @@ public partial class MainViewModel
                 case WorkStep.Image: await ScanSide(CardSide.Front); break;
                 case WorkStep.Details: await AutoFill(SelectedCard); break;
                 case WorkStep.Connect: OpenSettings(); break;
-                case WorkStep.Ebay: await PublishToEbayCommand.ExecuteAsync(null); break;
-                case WorkStep.Website: await PublishToWebsiteCommand.ExecuteAsync(null); break;
+                // Through the heavy gate, so no other heavy command runs at the same time.
+                case WorkStep.Ebay: if (PublishToEbayCommand.CanExecute(null)) await PublishToEbayCommand.ExecuteAsync(null); break;
+                case WorkStep.Website: if (PublishToWebsiteCommand.CanExecute(null)) await PublishToWebsiteCommand.ExecuteAsync(null); break;
                 case WorkStep.Box: if (SelectedCard != null) FileToBox(new[] { SelectedCard }); break;
             }
         }
