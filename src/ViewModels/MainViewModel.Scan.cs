@@ -261,9 +261,9 @@ public partial class MainViewModel
             switch (CurrentStep)
             {
                 case WorkStep.Image: await ScanSide(CardSide.Front); break;
-                case WorkStep.Details: await AutoFill(SelectedCard); break;
                 case WorkStep.Connect: OpenSettings(); break;
                 // Through the heavy gate, so no other heavy command runs at the same time.
+                case WorkStep.Details: if (AutoFillCommand.CanExecute(null)) await AutoFillCommand.ExecuteAsync(null); break;
                 case WorkStep.Ebay: if (PublishToEbayCommand.CanExecute(null)) await PublishToEbayCommand.ExecuteAsync(null); break;
                 case WorkStep.Website: if (PublishToWebsiteCommand.CanExecute(null)) await PublishToWebsiteCommand.ExecuteAsync(null); break;
                 case WorkStep.Box: if (SelectedCard != null) FileToBox(new[] { SelectedCard }); break;
