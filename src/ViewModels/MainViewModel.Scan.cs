@@ -60,7 +60,9 @@ public partial class MainViewModel
             try
             {
                 var sheet = 0;
-                foreach (var (front, back) in PagePairing.Pair(pages))
+                // Only a two-sided scan has backs; a one-sided one is all fronts.
+                var sheets = opt.UseDuplex ? PagePairing.Pair(pages) : pages.Select(p => (p, (ScannedPage?)null)).ToList();
+                foreach (var (front, back) in sheets)
                 {
                     sheet++;
                     var prefix = $"scan{batch.BatchId[..8]}_{sheet}";
