@@ -7,6 +7,7 @@ using CardScanSeller.Data;
 using CardScanSeller.Images;
 using CardScanSeller.Services;
 using CardScanSeller.Services.Ai;
+using CardScanSeller.Services.Box;
 using CardScanSeller.Services.Scanner;
 
 namespace CardScanSeller.ViewModels;
@@ -147,7 +148,7 @@ public partial class MainViewModel
                 if (confidence is double v)
                 {
                     confidences.Add(v);
-                    var sku = string.IsNullOrWhiteSpace(card.Sku) ? SkuGenerator.Generate(card, _all.Select(c => c.Sku), 1) : card.Sku;
+                    var sku = string.IsNullOrWhiteSpace(card.Sku) ? BoxSpot.NewSku(card, _all) : card.Sku;
                     // Only a draft becomes Ready: a listed card pulled back into the queue keeps its status.
                     var ready = card.Status == CardStatus.Draft && ListingHealth.CanList(card, false);
                     EditCard(card.Id, c => { c.Sku = sku; if (ready) c.Status = CardStatus.ReadyToList; });
