@@ -68,14 +68,8 @@ public partial class MainViewModel
         // Health first, so a blocked card does not use up a DESKTOP sequence number.
         var blocks = ListingHealth.Check(card, false).Where(i => i.Severity == HealthSeverity.Block).ToList();
         if (blocks.Count > 0) return string.Join(", ", blocks.Select(i => L("Health_" + i.Code)));
-        if (string.IsNullOrWhiteSpace(card.Sku))
-        {
-            // Deleted cards' SKUs count too: a SKU is never reissued.
-            using var db = new AppDbContext();
-            card.Sku = SkuGenerator.GenerateDesktopId(db.Cards.Select(c => c.Sku).ToList());
-        }
-        foreach (var img in card.Images.Where(i => string.IsNullOrWhiteSpace(i.PublicUrl) && File.Exists(i.FilePath)))
-            img.PublicUrl = await App.ImageHost.UploadAsync(img.FilePath);
+        if (string.IsNullOrWhiteSpace(card.Sku)) card.Sku = NewDesktopSku();
+        await UploadImages(card);
 
         var reserve = await App.Website.ReserveEbaySyncAsync(card.Sku);
         if (!reserve.Success)
@@ -108,6 +102,20 @@ public partial class MainViewModel
         card.Status = CardStatus.Listed;
         card.OnEbay = true;
         return null;
+    }
+
+    /// <summary>A DESKTOP-NNNNNNN SKU; deleted cards' SKUs count too, so a SKU is never reissued.</summary>
+    private static string NewDesktopSku()
+    {
+        using var db = new AppDbContext();
+        return SkuGenerator.GenerateDesktopId(db.Cards.Select(c => c.Sku).ToList());
+    }
+
+    /// <summary>Hosts each local image that has no public URL yet (a host that is not set up returns none).</summary>
+    private static async Task UploadImages(Card card)
+    {
+        foreach (var img in card.Images.Where(i => string.IsNullOrWhiteSpace(i.PublicUrl) && File.Exists(i.FilePath)))
+            img.PublicUrl = await App.ImageHost.UploadAsync(img.FilePath);
     }
 
     private void RefreshViews()

@@ -28,16 +28,8 @@ public partial class MainViewModel
             if (blocks.Count > 0) { StatusText = LF("Web_NotReady", string.Join(", ", blocks.Select(i => L("Health_" + i.Code)))); return; }
             StatusText = LF("Web_Publishing", card.DisplayTitle);
 
-            var sku = card.Sku;
-            if (string.IsNullOrWhiteSpace(sku))
-            {
-                // Trashed cards keep their SKUs too, so the whole table is asked.
-                using var db = new AppDbContext();
-                sku = SkuGenerator.GenerateDesktopId(db.Cards.Select(c => c.Sku).ToList());
-            }
-            if (App.ImageHost.IsConfigured)
-                foreach (var img in card.Images.Where(i => string.IsNullOrWhiteSpace(i.PublicUrl) && File.Exists(i.FilePath)))
-                    img.PublicUrl = await App.ImageHost.UploadAsync(img.FilePath);
+            var sku = string.IsNullOrWhiteSpace(card.Sku) ? NewDesktopSku() : card.Sku;
+            if (App.ImageHost.IsConfigured) await UploadImages(card);
             // The SKU and the hosted URLs are kept even when the publish below fails, so a retry reuses them.
             if (!EditCard(card.Id, c =>
                 {
