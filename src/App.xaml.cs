@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CardScanSeller.Data;
+using CardScanSeller.Localization;
 using CardScanSeller.Services;
 using CardScanSeller.Services.Ai;
 using CardScanSeller.Services.Ebay;
@@ -33,7 +34,13 @@ public partial class App : Application
         new EbayDescriptionBuilder(EbayTemplate, Settings.Current.Ebay), Http);
     public static void RebuildAi() => Ai = AiIdentifierFactory.Create(Settings.Current.Ai, Http);
     public static void RebuildImageHost() => ImageHost = ImageHostFactory.Create(Settings.Current.ImageHost, Http);
-    public static void RebuildWebsite() => Website = new WebsiteService(Settings.Current.Website, Http);
+    public static void RebuildWebsite() => Website = new WebsiteService(Settings.Current.Website, Http) { OnAuthExpired = WebsiteAuthExpired };
+
+    /// <summary>An expired website session asks, in the status bar, to sign in again (on the UI thread).</summary>
+    private static void WebsiteAuthExpired() => Current?.Dispatcher.InvokeAsync(() =>
+    {
+        if (Current.MainWindow?.DataContext is MainViewModel vm) vm.StatusText = Loc.Instance["Web_SessionExpired"];
+    });
 
     /// <summary>Swaps the light and the dark theme dictionary.</summary>
     public static void ToggleTheme()

@@ -7,7 +7,7 @@ using CardScanSeller.Services.Ebay;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>eBay publishing, revising, ending, tracking, sync and the Listings page (JOBS § E).</summary>
+/// <summary>eBay publishing, revising, ending, tracking, sync and the Listings page.</summary>
 public partial class MainViewModel
 {
     public string ListingFilter { get => _listingFilter; set { if (SetProperty(ref _listingFilter, value)) RefreshListings(); } }
@@ -65,6 +65,9 @@ public partial class MainViewModel
 
     private async Task<string?> PublishOne(Card card)
     {
+        // A SKU the website holds in a running auction is neither published nor revised here.
+        if (App.Settings.Current.Website.AuctionLockedSkus.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Contains(card.Sku, StringComparer.OrdinalIgnoreCase)) return L("Offers_AuctionLocked");
         // Health first, so a blocked card does not use up a DESKTOP sequence number.
         var blocks = ListingHealth.Check(card, false).Where(i => i.Severity == HealthSeverity.Block).ToList();
         if (blocks.Count > 0) return string.Join(", ", blocks.Select(i => L("Health_" + i.Code)));
@@ -73,7 +76,7 @@ public partial class MainViewModel
 
         var reserve = await App.Website.ReserveEbaySyncAsync(card.Sku);
         if (!reserve.Success)
-            return reserve.QuotaExceeded ? LF("Eb_QuotaExceeded", reserve.UpgradeUrl ?? "") : reserve.Error ?? L("Lst_Error");
+            return reserve.QuotaExceeded ? LF("Eb_QuotaExceeded", reserve.UpgradeUrl ?? App.Website.ShopUrl) : reserve.Error ?? L("Lst_Error");
 
         string? offerId, listingId, url;
         if (App.Ebay.IsConfigured)
@@ -89,7 +92,7 @@ public partial class MainViewModel
             if (string.IsNullOrWhiteSpace(productId)) return L("Eb_NoWebsiteListing");
             var w = await App.Website.ListOnEbayAsync(productId, card.Listing?.CategoryId);
             if (!w.Success) return w.Error ?? w.Code ?? L("Lst_Error");
-            (offerId, listingId, url) = (w.OfferId, w.ListingId, $"https://www.ebay.com/itm/{w.ListingId}");
+            (offerId, listingId, url) = (w.OfferId, w.ListingId, string.IsNullOrWhiteSpace(w.ListingId) ? null : $"https://www.ebay.com/itm/{w.ListingId}");
         }
         var l = card.Listing ??= new Listing { CardId = card.Id };
         l.Sku = card.Sku;
@@ -97,7 +100,8 @@ public partial class MainViewModel
         l.ListingId = listingId;
         l.ListingUrl = url;
         l.Status = ListingStatus.Published;
-        l.PublishedUtc = l.UpdatedUtc = card.UpdatedUtc = DateTime.UtcNow;
+        l.UpdatedUtc = card.UpdatedUtc = DateTime.UtcNow;
+        l.PublishedUtc ??= l.UpdatedUtc;
         l.Price = card.Price;
         card.Status = CardStatus.Listed;
         card.OnEbay = true;
@@ -120,17 +124,21 @@ public partial class MainViewModel
 
     private void RefreshViews()
     {
-        ApplyFilter();
-        RaiseCounts();
+        RefreshCards();
         RefreshListings();
+        if (CurrentPage == "Sales") RefreshSales();
     }
+
+    /// <summary>Revise and End act on a live eBay listing only: not sold, shipped, ended or removed.</summary>
+    private static bool EbayLive(Card card) => card.OnEbay &&
+        card.Listing?.Status is not (ListingStatus.Sold or ListingStatus.Shipped or ListingStatus.Ended or ListingStatus.Removed);
 
     // ---------------- revise, end, tracking ----------------
 
     private async Task ReviseEbay(Card? card)
     {
         if (card == null) return;
-        if (!card.OnEbay) { StatusText = L("Eb_NotOnEbay"); return; }
+        if (!EbayLive(card)) { StatusText = L("Eb_NotOnEbay"); return; }
         StatusText = LF("Eb_Publishing", 1, 1, card.DisplayTitle);
         var error = await PublishAndSave(card);
         ActivityLogger.Log(error == null ? ActivityType.Ebay : ActivityType.Error, "eBay listing revised",
@@ -142,6 +150,7 @@ public partial class MainViewModel
     private async Task EndEbay(Card? card)
     {
         if (card == null) return;
+        if (!EbayLive(card)) { StatusText = L("Eb_NotOnEbay"); return; }
         try
         {
             bool ok;
@@ -178,7 +187,7 @@ public partial class MainViewModel
 
     private async Task UploadTracking(Card? card)
     {
-        if (card?.Listing == null) return;
+        if (card?.Listing == null) { StatusText = L("Eb_NoSale"); return; }
         var carrier = Microsoft.VisualBasic.Interaction.InputBox(L("Eb_AskCarrier"), L("Eb_TrackingTitle"), "USPS").Trim();
         var number = Microsoft.VisualBasic.Interaction.InputBox(L("Eb_AskTrackingNo"), L("Eb_TrackingTitle")).Trim();
         if (number.Length == 0) return;
@@ -229,6 +238,8 @@ public partial class MainViewModel
                 return;
             }
             var touched = await ApplyEbaySyncAsync(r);
+            // Per-card changes and a skipped order fetch are kept for the Messages page.
+            if (r.Lines.Count > 0) ActivityLogger.Log(ActivityType.Ebay, "eBay sync", string.Join("\n", r.Lines), "Synced");
             // A failed save has already put its error in the status line; keep it there.
             if (StatusText == L("Eb_Syncing")) StatusText = LF("Eb_SyncDone", r.Reconciled, touched);
         }
@@ -266,7 +277,7 @@ public partial class MainViewModel
 
     private void PreviewDescription()
     {
-        if (SelectedCard == null) return;
+        if (SelectedCard == null) { StatusText = L("Tpl_NoCard"); return; }
         try
         {
             var html = new EbayDescriptionBuilder(App.EbayTemplate, App.Settings.Current.Ebay).Build(SelectedCard, embedLocalImages: true);

@@ -11,7 +11,7 @@ using CardScanSeller.Views;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>Website publishing, grades, phone import, offers, plan info and the background sync (JOBS § F).</summary>
+/// <summary>Website publishing, grades, phone import, offers, plan info and the background sync.</summary>
 public partial class MainViewModel
 {
     // Phone-inbox image downloads; App keeps its shared client to itself.
@@ -28,24 +28,15 @@ public partial class MainViewModel
             if (blocks.Count > 0) { StatusText = LF("Web_NotReady", string.Join(", ", blocks.Select(i => L("Health_" + i.Code)))); return; }
             StatusText = LF("Web_Publishing", card.DisplayTitle);
 
-            var sku = string.IsNullOrWhiteSpace(card.Sku) ? NewDesktopSku() : card.Sku;
-            if (App.ImageHost.IsConfigured) await UploadImages(card);
-            // The SKU and the hosted URLs are kept even when the publish below fails, so a retry reuses them.
-            if (!EditCard(card.Id, c =>
-                {
-                    c.Sku = sku;
-                    c.Listing!.Sku = sku;
-                    foreach (var i in c.Images)
-                        i.PublicUrl = card.Images.FirstOrDefault(x => x.Id == i.Id)?.PublicUrl ?? i.PublicUrl;
-                })) return;
-            card.Sku = sku;
+            if (!await PrepareForWebsite(card)) return;
 
             var html = new EbayDescriptionBuilder(App.EbayTemplate, App.Settings.Current.Ebay).Build(card, forWebsite: true);
             var r = await App.Website.PublishCardAsync(card, html);
             if (r.QuotaExceeded)
             {
-                StatusText = LF("Web_QuotaExceeded", r.Error ?? "", r.UpgradeUrl ?? App.Website.ShopUrl);
-                ActivityLogger.Log(ActivityType.Website, "TELLERO quota reached", $"{card.DisplayTitle}: {r.Error}", "Quota", card.Id);
+                var upgrade = r.UpgradeUrl ?? App.Website.ShopUrl;
+                StatusText = LF("Web_QuotaExceeded", r.Error ?? "", upgrade);
+                ActivityLogger.Log(ActivityType.Website, "TELLERO quota reached", $"{card.DisplayTitle}: {r.Error} {upgrade}", "Quota", card.Id);
                 return;
             }
             if (!r.Success)
@@ -70,6 +61,23 @@ public partial class MainViewModel
             StatusText = LF("Web_Failed", ex.Message);
             ActivityLogger.Log(ActivityType.Error, "Publish to TELLERO", $"{card.DisplayTitle}: {ex.Message}", "Error", card.Id);
         }
+    }
+
+    /// <summary>Gives a blank-SKU card its DESKTOP SKU and hosts its images, saved, so the website can match it
+    /// by SKU; both are kept even when the step after fails, so a retry reuses them. False when not saved.</summary>
+    private async Task<bool> PrepareForWebsite(Card card)
+    {
+        var sku = string.IsNullOrWhiteSpace(card.Sku) ? NewDesktopSku() : card.Sku;
+        if (App.ImageHost.IsConfigured) await UploadImages(card);
+        if (!EditCard(card.Id, c =>
+            {
+                c.Sku = sku;
+                c.Listing!.Sku = sku;
+                foreach (var i in c.Images)
+                    i.PublicUrl = card.Images.FirstOrDefault(x => x.Id == i.Id)?.PublicUrl ?? i.PublicUrl;
+            })) return false;
+        card.Sku = sku;
+        return true;
     }
 
     private async Task PullTellero()
@@ -119,6 +127,9 @@ public partial class MainViewModel
         {
             var cards = GridCards.Where(c => string.IsNullOrWhiteSpace(c.Grade) && c.SubmittedToGradeUtc == null).ToList();
             if (cards.Count == 0) { StatusText = L("Web_GradeNone"); return; }
+            // Graded cards are pulled back by SKU.
+            foreach (var c in cards)
+                if (!await PrepareForWebsite(c)) return;
             var builder = new EbayDescriptionBuilder(App.EbayTemplate, App.Settings.Current.Ebay);
             var r = await App.Website.SubmitBatchToGradeAsync(cards.Select(c => (c, builder.Build(c, forWebsite: true))).ToList());
             if (r.Code == "not_live") { StatusText = L("Web_GradeNotLive"); return; }
@@ -190,7 +201,7 @@ public partial class MainViewModel
     {
         try
         {
-            if (!App.Website.HasAuth) { StatusText = L("Web_NotConnected"); return; }
+            if (!App.Website.IsConfigured || !App.Website.HasAuth) { StatusText = L("Web_NotConnected"); return; }
             new TelleroOffersWindow { Owner = Application.Current?.MainWindow }.ShowDialog();
         }
         catch (Exception ex) { StatusText = LF("Web_Failed", ex.Message); }
@@ -243,7 +254,7 @@ public partial class MainViewModel
         {
             // Through the command, so a sync the user already started (or any heavy job) is not run twice.
             if (App.Ebay.IsConfigured && SyncEbayCommand.CanExecute(null)) await SyncEbayCommand.ExecuteAsync(null);
-            if (!App.Website.HasAuth) return;
+            if (!App.Website.IsConfigured || !App.Website.HasAuth) return;
             var web = App.Settings.Current.Website;
             var (cursor, locks, deletions) = (web.SalesCursor, web.AuctionLockedSkus, web.DeletionsCursor);
             await ReadSellerActivity(web);
@@ -312,17 +323,16 @@ public partial class MainViewModel
                 c.Listing.SoldUtc = soldUtc;
                 c.Listing.UpdatedUtc = DateTime.UtcNow;
             })) return false;
-        ApplyFilter();
-        RaiseCounts();
         ActivityLogger.Log(ActivityType.Sale, "Sold on TELLERO", card.DisplayTitle,
             s.PaymentStatus == "" ? "PAID" : s.PaymentStatus, card.Id);
         // End the eBay listing so the card cannot sell twice.
         if (ebayLive && App.Ebay.IsConfigured)
         {
             var end = await App.Ebay.EndListingAsync(card);
-            if (end.Success) EditCard(card.Id, c => c.Listing!.Status = ListingStatus.Ended);
+            if (end.Success) EditCard(card.Id, c => { c.Listing!.Status = ListingStatus.Ended; c.OnEbay = false; });
             else ActivityLogger.Log(ActivityType.Error, "End eBay after TELLERO sale", $"{card.DisplayTitle}: {end.Error}", "Error", card.Id);
         }
+        RefreshViews();
         return true;
     }
 

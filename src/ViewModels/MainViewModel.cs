@@ -225,7 +225,7 @@ public partial class MainViewModel : ObservableObject
             ListingsFrom = null;
             ListingsTo = null;
         });
-        RetryFailedBatchCommand = new AsyncRelayCommand(RetryFailedBatch);
+        RetryFailedBatchCommand = Heavy(RetryFailedBatch);
         BackupCommand = new RelayCommand(Backup);
         RestoreCommand = new RelayCommand(Restore);
 
