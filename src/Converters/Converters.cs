@@ -320,11 +320,13 @@ public class MoneyBoxConverter : IValueConverter
         => value is decimal d ? d.ToString("0.##", CultureInfo.InvariantCulture) : "";
 
     /// <summary>
-    /// Parsing of typed text, including what an empty or unreadable entry returns, is left entirely
-    /// to MoneyParse.Parse.
+    /// An empty box bound to a decimal? gives null; any other typed text, including what an
+    /// unreadable entry returns, is left to MoneyParse.Parse.
     /// </summary>
     public object ConvertBack(object value, Type t, object p, CultureInfo c)
-        => CardScanSeller.Services.MoneyParse.Parse(value as string);
+        => t == typeof(decimal?) && string.IsNullOrWhiteSpace(value as string)
+            ? null
+            : CardScanSeller.Services.MoneyParse.Parse(value as string);
 }
 
 public class StatusToBrushConverter : IValueConverter

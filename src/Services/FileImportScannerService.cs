@@ -1,4 +1,5 @@
 using System.Drawing;
+using CardScanSeller.Localization;
 
 namespace CardScanSeller.Services;
 
@@ -15,10 +16,11 @@ public class FileImportScannerService : IScannerService
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
             Multiselect = true,
-            Filter = "Images|*.jpg;*.jpeg;*.png;*.bmp;*.tif;*.tiff"
+            Filter = Loc.Instance["Dlg_ImageFilter"]
         };
         if (dlg.ShowDialog() != true) return Task.FromResult<IReadOnlyList<ScannedPage>>(Array.Empty<ScannedPage>());
+        // The files of one import are one feed, so a two-sided import pairs them two by two in the order chosen.
         return Task.FromResult<IReadOnlyList<ScannedPage>>(dlg.FileNames
-            .Select(f => new ScannedPage { Image = new Bitmap(f), SourceName = Path.GetFileName(f) }).ToList());
+            .Select(f => new ScannedPage { Image = new Bitmap(f), SourceName = BackendName }).ToList());
     }
 }

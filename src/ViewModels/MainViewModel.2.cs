@@ -245,5 +245,6 @@ public partial class MainViewModel : ObservableObject
         ActivityLogger.Log(ActivityType.Card,
             ebayFailed || telleroFailed ? "Card deleted (a listing is still live — retrying)" : "Card deleted",
             card.DisplayTitle, "Deleted", card.Id);
+        StatusText = LF("Mv_CardTrashed", card.DisplayTitle);
     }
 }

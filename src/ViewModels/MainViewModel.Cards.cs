@@ -10,7 +10,7 @@ using CardScanSeller.Views;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>Cards page: filters, counts, editing and images (JOBS § C).</summary>
+/// <summary>Cards page: filters, counts, editing and images.</summary>
 public partial class MainViewModel
 {
     public IReadOnlyList<FilterOption> LocationStatusFilters { get; }
@@ -173,6 +173,7 @@ public partial class MainViewModel
     private async Task MarkSold()
     {
         if (SelectedCard is not { } c) return;
+        if (c.Status == CardStatus.Sold) { StatusText = LF("Mv_AlreadySold", c.DisplayTitle); return; }
         try
         {
             c.Status = CardStatus.Sold;
@@ -230,9 +231,16 @@ public partial class MainViewModel
     private void GenerateSku()
     {
         if (SelectedCard is not { } c) return;
-        c.Sku = BoxSpot.NewSku(c, _all);
+        c.Sku = NewBoxSku(c);
         OnPropertyChanged(nameof(SelectedCard));
         StatusText = LF("Mv_SkuGenerated", c.Sku);
+    }
+
+    /// <summary>Generate SKU's rule; every other card's SKU counts, deleted ones too, so a SKU is never reissued.</summary>
+    private static string NewBoxSku(Card card)
+    {
+        using var db = new AppDbContext();
+        return BoxSpot.NewSku(card, db.Cards.Where(c => c.Id != card.Id).Select(c => c.Sku).ToList());
     }
 
     // --- images: a scanned or imported page is cropped, saved as a JPEG and becomes the card's image ---
@@ -298,6 +306,7 @@ public partial class MainViewModel
             if (old != null) c.Images.Remove(old);
             c.Images.Add(img);
             RefreshGallery();
+            OnPropertyChanged(nameof(CurrentStep));
             StatusText = L(cropped ? "Mv_ImageSaved" : "Mv_ImageUncropped");
         }
         catch (Exception ex) { StatusText = LF("Mv_ImageFailed", ex.Message); }
@@ -315,6 +324,7 @@ public partial class MainViewModel
         }
         c.Images.Remove(image);
         RefreshGallery();
+        OnPropertyChanged(nameof(CurrentStep));
         StatusText = L("Mv_ImageRemoved");
     }
 

@@ -7,7 +7,7 @@ using CardScanSeller.Services.Ebay;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>eBay publishing, revising, ending, tracking, sync and the Listings page (JOBS § E).</summary>
+/// <summary>eBay publishing, revising, ending, tracking, sync and the Listings page.</summary>
 public partial class MainViewModel
 {
     public string ListingFilter { get => _listingFilter; set { if (SetProperty(ref _listingFilter, value)) RefreshListings(); } }
@@ -20,9 +20,10 @@ public partial class MainViewModel
 
     // ---------------- publish ----------------
 
-    private async Task PublishToEbay()
+    /// <summary>Publishes the grid's Ready cards (the selected one when none is), or only the card given.</summary>
+    private async Task PublishToEbay(Card? only = null)
     {
-        var cards = GridCards.Where(c => c.Status == CardStatus.ReadyToList).ToList();
+        var cards = only != null ? new List<Card> { only } : GridCards.Where(c => c.Status == CardStatus.ReadyToList).ToList();
         if (cards.Count == 0 && SelectedCard != null) cards.Add(SelectedCard);
         if (cards.Count == 0) { StatusText = L("Eb_NothingToPublish"); return; }
         BatchResults.Clear();

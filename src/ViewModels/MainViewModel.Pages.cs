@@ -14,7 +14,7 @@ using CardScanSeller.Views;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>Templates, Messages, Location and Sales pages, data files and updates (JOBS § G).</summary>
+/// <summary>Templates, Messages, Location and Sales pages, data files and updates.</summary>
 public partial class MainViewModel
 {
     public string LocationSearch { get => _locationSearch; set { if (SetProperty(ref _locationSearch, value)) RefreshLocation(); } }

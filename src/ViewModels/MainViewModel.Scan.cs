@@ -7,12 +7,11 @@ using CardScanSeller.Data;
 using CardScanSeller.Images;
 using CardScanSeller.Services;
 using CardScanSeller.Services.Ai;
-using CardScanSeller.Services.Box;
 using CardScanSeller.Services.Scanner;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>Batch scanning, the AI queue, work steps and the scan history (JOBS § D).</summary>
+/// <summary>Batch scanning, the AI queue, work steps and the scan history.</summary>
 public partial class MainViewModel
 {
     /// <summary>The last batch scan: one thumbnail per new card.</summary>
@@ -69,7 +68,9 @@ public partial class MainViewModel
                     var prefix = $"scan{batch.BatchId[..8]}_{sheet}";
                     var fronts = await CropPage(front, CardSide.Front, prefix);
                     var backs = back == null ? new() : await CropPage(back, CardSide.Back, prefix);
-                    // The n-th card found on the front goes with the n-th found on the back.
+                    // A back page is the sheet seen from behind, its columns running the other way: in that
+                    // order (by row, then by column from the right) the n-th back goes with the n-th front.
+                    backs = backs.OrderBy(b => b.Row).ThenByDescending(b => b.Col).ToList();
                     for (int i = 0; i < fronts.Count; i++)
                     {
                         var card = new Card { Status = CardStatus.Draft, InQueue = true, ScanBatchId = batch.BatchId };
@@ -105,6 +106,7 @@ public partial class MainViewModel
             _all.InsertRange(0, cards);
             ApplyFilter();
             RaiseCounts();
+            RefreshScanHistory();
             ActivityLogger.Log(ActivityType.Scan, "Batch scan",
                 $"{cards.Count} card(s) from {pages.Count} page(s) · {batch.Label}", "OK");
             StatusText = LF("Scan_Done", cards.Count, pages.Count);
@@ -148,7 +150,7 @@ public partial class MainViewModel
                 if (confidence is double v)
                 {
                     confidences.Add(v);
-                    var sku = string.IsNullOrWhiteSpace(card.Sku) ? BoxSpot.NewSku(card, _all) : card.Sku;
+                    var sku = string.IsNullOrWhiteSpace(card.Sku) ? NewBoxSku(card) : card.Sku;
                     // Only a draft becomes Ready: a listed card pulled back into the queue keeps its status.
                     var ready = card.Status == CardStatus.Draft && ListingHealth.CanList(card, false);
                     EditCard(card.Id, c => { c.Sku = sku; if (ready) c.Status = CardStatus.ReadyToList; });
@@ -237,7 +239,10 @@ public partial class MainViewModel
             if (!s.Success) { StatusText = LF("Price_Failed", s.Error ?? ""); return; }
             if (EditCard(card.Id, c =>
                 {
-                    c.AiValueLow = s.Low; c.AiValueMed = s.Median; c.AiValueHigh = s.High;
+                    // An answer with no sales keeps the values the card has.
+                    if (s.Low > 0) c.AiValueLow = s.Low;
+                    if (s.Median > 0) c.AiValueMed = s.Median;
+                    if (s.High > 0) c.AiValueHigh = s.High;
                     if (c.Price == 0) c.Price = s.Median;
                 }))
                 StatusText = LF("Price_Suggested", s.Low, s.Median, s.High, s.Count);
@@ -267,7 +272,7 @@ public partial class MainViewModel
                 case WorkStep.Connect: OpenSettings(); break;
                 // Through the heavy gate, so no other heavy command runs at the same time.
                 case WorkStep.Details: if (AutoFillCommand.CanExecute(null)) await AutoFillCommand.ExecuteAsync(null); break;
-                case WorkStep.Ebay: if (PublishToEbayCommand.CanExecute(null)) await PublishToEbayCommand.ExecuteAsync(null); break;
+                case WorkStep.Ebay: if (CanRunHeavy()) await RunsHeavy(() => PublishToEbay(SelectedCard))(); break;
                 case WorkStep.Website: if (PublishToWebsiteCommand.CanExecute(null)) await PublishToWebsiteCommand.ExecuteAsync(null); break;
                 case WorkStep.Box: if (SelectedCard != null) FileToBox(new[] { SelectedCard }); break;
             }

@@ -11,7 +11,7 @@ using CardScanSeller.Views;
 
 namespace CardScanSeller.ViewModels;
 
-/// <summary>Website publishing, grades, phone import, offers, plan info and the background sync (JOBS § F).</summary>
+/// <summary>Website publishing, grades, phone import, offers, plan info and the background sync.</summary>
 public partial class MainViewModel
 {
     // Phone-inbox image downloads; App keeps its shared client to itself.

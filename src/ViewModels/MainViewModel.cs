@@ -170,7 +170,7 @@ public partial class MainViewModel : ObservableObject
             new FilterOption("TelleroGraded", "TELLERO · " + L("Flt_Graded")),
         };
         PreviewDescriptionCommand = new RelayCommand(PreviewDescription);
-        PublishToEbayCommand = Heavy(PublishToEbay);
+        PublishToEbayCommand = Heavy(() => PublishToEbay());
         OpenSettingsCommand = new RelayCommand(OpenSettings);
         ShowPlanInfoCommand = new AsyncRelayCommand(ShowPlanInfo);
         BatchScanCommand = new RelayCommand(BatchScan);

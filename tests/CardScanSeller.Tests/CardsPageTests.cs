@@ -13,19 +13,15 @@ public class CardsPageTests
         Assert.Equal(new BoxSpot("BL", "BK", "0001", "R01", "A"), BoxSpot.Parse("BL  BK0001 R01 A"));
         Assert.Null(BoxSpot.Parse("BL BK0001 R01"));
 
-        // One other card at the spot (the card itself and other sections not counted) → position 02;
-        // its own SKU does not count as taken.
-        var card = new Card { BoxLocation = "BL BK0001 R01 A", Sku = "BLBK0001-R01-A02" };
-        var all = new List<Card> { card, new() { BoxLocation = "BL BK0001 R01 A" }, new() { BoxLocation = "BL BK0001 R01 B" } };
-        Assert.Equal("BLBK0001-R01-A02", BoxSpot.NewSku(card, all));
-        // A taken spot gets a suffix.
-        all[2].Sku = "BLBK0001-R01-A02";
-        Assert.Equal("BLBK0001-R01-A02-2", BoxSpot.NewSku(card, all));
+        // The lowest position whose SKU no other card holds, whatever the location's case: with A01 and
+        // A03 taken a new card gets A02, and the card at A01 (its own SKU not given) keeps A01.
+        var card = new Card { BoxLocation = "bl bk0001 r01 a" };
+        Assert.Equal("BLBK0001-R01-A02", BoxSpot.NewSku(card, new[] { "blbk0001-r01-a01", "BLBK0001-R01-A03", "" }));
+        Assert.Equal("BLBK0001-R01-A01", BoxSpot.NewSku(card, new[] { "BLBK0001-R01-A03", "BLBK0001-R01-B01" }));
 
         // Incomplete location: numbered after the 2 existing SKUs, skipping a taken one.
         var loose = new Card { Category = "Baseball", Year = "1989", Manufacturer = "Upper Deck", BoxLocation = "BL BK0001" };
-        all = new List<Card> { loose, new() { Sku = "BAS-1989-UPPER-000003" }, new() { Sku = "OTHER" } };
-        Assert.Equal("BAS-1989-UPPER-000004", BoxSpot.NewSku(loose, all));
+        Assert.Equal("BAS-1989-UPPER-000004", BoxSpot.NewSku(loose, new[] { "BAS-1989-UPPER-000003", "OTHER" }));
     }
 
     [OpenCvFact]

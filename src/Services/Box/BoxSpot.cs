@@ -14,17 +14,23 @@ public record BoxSpot(string Category, string Type, string Number, string Row, s
         return new BoxSpot(parts[0], box[..split], box[split..], parts[2], parts[3]);
     }
 
-    /// <summary>The next free position at this spot: one more than the cards already filed there.</summary>
-    public int NextPosition(IEnumerable<Card> cards, Card except) =>
-        cards.Count(c => c != except && Parse(c.BoxLocation) == this) + 1;
-
-    /// <summary>A new SKU for the card: locational when its box location has all four parts, else
-    /// the descriptive one numbered after the SKUs already in the catalogue (its own not counted).</summary>
-    public static string NewSku(Card card, IReadOnlyCollection<Card> all)
+    /// <summary>The lowest position from 1 whose locational SKU is not among the SKUs taken (the SKU
+    /// is built upper-case and compared without regard to case, so the location's case does not matter).</summary>
+    public int NextPosition(IReadOnlyCollection<string> taken)
     {
-        var skus = all.Where(c => c != card && !string.IsNullOrWhiteSpace(c.Sku)).Select(c => c.Sku).ToList();
+        var position = 1;
+        while (taken.Contains(SkuGenerator.GenerateLocational(Category, Type, Number, Row, Section, position, []), StringComparer.OrdinalIgnoreCase))
+            position++;
+        return position;
+    }
+
+    /// <summary>A new SKU for the card, given the SKUs of the other cards: locational when its box
+    /// location has all four parts, else the descriptive one numbered after those SKUs.</summary>
+    public static string NewSku(Card card, IEnumerable<string> otherSkus)
+    {
+        var skus = otherSkus.Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         return Parse(card.BoxLocation) is { } s
-            ? SkuGenerator.GenerateLocational(s.Category, s.Type, s.Number, s.Row, s.Section, s.NextPosition(all, card), skus)
+            ? SkuGenerator.GenerateLocational(s.Category, s.Type, s.Number, s.Row, s.Section, s.NextPosition(skus), skus)
             : SkuGenerator.Generate(card, skus, skus.Count + 1);
     }
 }
