@@ -20,9 +20,10 @@ public partial class MainViewModel
 
     // ---------------- publish ----------------
 
-    private async Task PublishToEbay()
+    /// <summary>Publishes the grid's Ready cards (the selected one when none is), or only the card given.</summary>
+    private async Task PublishToEbay(Card? only = null)
     {
-        var cards = GridCards.Where(c => c.Status == CardStatus.ReadyToList).ToList();
+        var cards = only != null ? new List<Card> { only } : GridCards.Where(c => c.Status == CardStatus.ReadyToList).ToList();
         if (cards.Count == 0 && SelectedCard != null) cards.Add(SelectedCard);
         if (cards.Count == 0) { StatusText = L("Eb_NothingToPublish"); return; }
         BatchResults.Clear();
