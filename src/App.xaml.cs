@@ -123,8 +123,6 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        _mutex?.ReleaseMutex();
-        _mutex = null;
         var folder = Settings?.Current.Ui.AutoBackupFolder;
         if (!_shuttingDownForUpdate && !string.IsNullOrWhiteSpace(folder))
         {
@@ -133,8 +131,11 @@ public partial class App : Application
                 Directory.CreateDirectory(folder);
                 CatalogIo.BackupZip(Path.Combine(folder, $"CardScanSeller-{DateTime.Now:yyyyMMdd-HHmmss}.zip"));
             }
-            catch { }
+            catch (Exception ex) { ActivityLogger.Log(ActivityType.Error, "Auto backup on exit", $"{folder}: {ex.Message}", "Error"); }
         }
+        // Released only after the backup, so a restarted instance never opens cards.db mid-copy.
+        _mutex?.ReleaseMutex();
+        _mutex = null;
         base.OnExit(e);
     }
 }

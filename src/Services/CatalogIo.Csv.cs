@@ -25,27 +25,31 @@ public static partial class CatalogIo
         WriteCsv(path, CardColumns, cards.Select(c => props.Select(p => Convert.ToString(p.GetValue(c), Inv) ?? "")));
     }
 
-    /// <summary>Adds one new card per data row to the database (all or none); returns how many.
-    /// Empty cells and missing columns keep the new card's defaults.</summary>
+    /// <summary>Writes each data row to the database (all or none); returns how many. A row whose SKU
+    /// belongs to a card not in Trash updates that card; any other row adds a new card, queued as
+    /// New makes one. Empty cells and missing columns keep the card's values.</summary>
     public static int ImportCardsCsv(string path)
     {
         var rows = ReadCsv(File.ReadAllText(path));
         if (rows.Count == 0) return 0;
         var props = rows[0].Select(h => CardColumns.Contains(h.Trim()) ? typeof(Card).GetProperty(h.Trim()) : null).ToArray();
-        var cards = new List<Card>();
+        var skuColumn = Array.FindIndex(props, p => p?.Name == nameof(Card.Sku));
+        using var db = new AppDbContext();
+        var count = 0;
         foreach (var row in rows.Skip(1).Where(r => r.Any(s => s.Length > 0)))
         {
-            var card = new Card();
+            var sku = skuColumn >= 0 && skuColumn < row.Count ? row[skuColumn] : "";
+            var card = sku.Length > 0 ? db.Cards.FirstOrDefault(c => c.Sku == sku && !c.IsDeleted) : null;
+            if (card == null) db.Cards.Add(card = new Card { InQueue = true });
+            else card.UpdatedUtc = DateTime.UtcNow;
             for (var i = 0; i < row.Count && i < props.Length; i++)
                 if (props[i] is { } p && row[i].Length > 0)
                     p.SetValue(card, p.PropertyType.IsEnum ? Enum.Parse(p.PropertyType, row[i], true)
                                                            : Convert.ChangeType(row[i], p.PropertyType, Inv));
-            cards.Add(card);
+            count++;
         }
-        using var db = new AppDbContext();
-        db.Cards.AddRange(cards);
         db.SaveChanges();
-        return cards.Count;
+        return count;
     }
 
     /// <summary>The Sales page's sold cards with their sale details (local sale time).</summary>

@@ -21,9 +21,12 @@ public static partial class CatalogIo
                 zip.CreateEntryFromFile(f, "images/" + Path.GetFileName(f));
     }
 
-    /// <summary>Puts a backup ZIP back into the data folder (the app restarts afterwards).</summary>
+    /// <summary>Puts a backup ZIP back into the data folder (the app restarts afterwards); a ZIP
+    /// without cards.db is refused before anything is extracted.</summary>
     public static void RestoreZip(string zipPath)
     {
+        using (var zip = ZipFile.OpenRead(zipPath))
+            if (zip.GetEntry("cards.db") == null) throw new InvalidDataException(Localization.Loc.Instance["Data_NotABackup"]);
         SqliteConnection.ClearAllPools();
         AppPaths.EnsureCreated();
         ZipFile.ExtractToDirectory(zipPath, AppPaths.DataDirectory, overwriteFiles: true);

@@ -49,7 +49,7 @@ public partial class MainViewModel
     }
     private LocationNode? _selectedLocationNode;
 
-    // The release found by the last check; UpdateNow installs it (or checks again when none is kept).
+    // The release found by the last check; UpdateNow installs it (or reports up to date when none is kept).
     private UpdateService.UpdateInfo? _pendingUpdate;
 
     // --- Templates ---
@@ -287,7 +287,7 @@ public partial class MainViewModel
             }
             Print(L("Sales_PackingInsert"),
                 new Paragraph(new Bold(new Run(card.DisplayTitle))) { FontSize = 18 },
-                new Paragraph(new Run("SKU: " + card.Sku)),
+                new Paragraph(new Run(LF("Sales_PackingSku", card.Sku))),
                 new BlockUIContainer(new Image { Source = qr, Width = 150, Height = 150, HorizontalAlignment = HorizontalAlignment.Left }));
         }
         catch (Exception ex) { StatusText = LF("Mv_Failed", ex.Message); }

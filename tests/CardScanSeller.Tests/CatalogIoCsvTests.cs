@@ -32,7 +32,13 @@ public class CatalogIoCsvTests
         var back = cards[0];
         Assert.Equal((card.Player, card.Notes, card.Year, card.Sku, card.Price, card.Quantity, card.Rookie, card.InQueue, card.Status, card.Quality),
             (back.Player, back.Notes, back.Year, back.Sku, back.Price, back.Quantity, back.Rookie, back.InQueue, back.Status, back.Quality));
-        Assert.Equal(("Solo", 1.25m, "A", 1, CardStatus.Draft), (cards[1].Player, cards[1].Price, cards[1].Quality, cards[1].Quantity, cards[1].Status));
+        Assert.Equal(("Solo", 1.25m, "A", 1, CardStatus.Draft, true), (cards[1].Player, cards[1].Price, cards[1].Quality, cards[1].Quantity, cards[1].Status, cards[1].InQueue));
+
+        // Export, edit, import: the row's SKU finds the card, so the edit lands on it and no copy is added.
+        back.Price = 20m;
+        CatalogIo.ExportCardsCsv(new[] { back }, path);
+        Assert.Equal(1, CatalogIo.ImportCardsCsv(path));
+        Assert.Equal(new[] { 20m, 1.25m }, db.Cards.AsNoTracking().OrderBy(c => c.Id).Select(c => c.Price).ToArray());
     }
 
     [Fact]

@@ -34,6 +34,18 @@ public class CatalogIoTests
     }
 
     [Fact]
+    public void RestoreZipRefusesAZipWithoutTheDatabase()
+    {
+        TestData.ResetDatabase();
+        var photo = AddCardWithImage("Kept");
+        var zip = NewPath("photo") + ".zip";
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create)) z.CreateEntryFromFile(photo, "images/Other.jpg");
+
+        Assert.Throws<InvalidDataException>(() => CatalogIo.RestoreZip(zip));
+        Assert.False(File.Exists(Path.Combine(AppPaths.ImagesDirectory, "Other.jpg")));
+    }
+
+    [Fact]
     public void ResetAllDataBacksUpWhenAFolderIsSetThenEmptiesTheCatalogue()
     {
         TestData.ResetDatabase();
