@@ -18,7 +18,7 @@ public partial class App : Application
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(100) };
     private static Mutex? _mutex;
-    /// <summary>Set by the updater before Shutdown: the exit skips the auto backup so the relaunch is not held up.</summary>
+    /// <summary>Set by the updater and by a restart (restore, data move) before Shutdown: the exit skips the auto backup so the relaunch is not held up.</summary>
     public static bool _shuttingDownForUpdate;
 
     public static SettingsService Settings { get; private set; } = null!;

@@ -874,6 +874,7 @@ public partial class SettingsWindow : Window
             if (!string.IsNullOrEmpty(exe)) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
         }
         catch { }
+        App._shuttingDownForUpdate = true;
         // Shutdown runs even if starting the new instance failed.
         Application.Current.Shutdown();
     }
