@@ -16,7 +16,7 @@ namespace CardScanSeller;
 
 public partial class App : Application
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(100) };
+    internal static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(100) };
     private static Mutex? _mutex;
     /// <summary>Set by the updater and by a restart (restore, data move) before Shutdown: the exit skips the auto backup so the relaunch is not held up.</summary>
     public static bool _shuttingDownForUpdate;

@@ -291,8 +291,9 @@ public class CardImageThumbConverter : IValueConverter
             bmp.UriSource = new Uri(source);
             bmp.EndInit();
             // Freezing makes the bitmap usable from any thread and lets the binding share it
-            // without change tracking.
-            bmp.Freeze();
+            // without change tracking; a web URL is still downloading after EndInit and can't be
+            // frozen until it is done, so that one is shown unfrozen.
+            if (!bmp.IsDownloading) bmp.Freeze();
             return bmp;
         }
         catch { return null; }

@@ -336,8 +336,9 @@ public static class SampleDataSeeder
                 g.DrawString(card.Player, fTitle, white, new System.Drawing.RectangleF(0, 550, 600, 90), fmt);
                 g.DrawString(card.Team ?? "", fSub, white, new System.Drawing.RectangleF(0, 650, 600, 40), fmt);
                 g.DrawString($"{card.Year} {card.SetName}  #{card.CardNumber}", fSub, white, new System.Drawing.RectangleF(0, 700, 600, 40), fmt);
-                // This bold font is never disposed, unlike the others in this method.
-                if (card.Rookie) g.DrawString("★ ROOKIE", new System.Drawing.Font("Segoe UI", 22f, System.Drawing.FontStyle.Bold), white, new System.Drawing.RectangleF(0, 755, 600, 40), fmt);
+                if (card.Rookie)
+                    using (var fRookie = new System.Drawing.Font("Segoe UI", 22f, System.Drawing.FontStyle.Bold))
+                        g.DrawString("★ ROOKIE", fRookie, white, new System.Drawing.RectangleF(0, 755, 600, 40), fmt);
             }
             else
             {

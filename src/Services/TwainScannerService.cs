@@ -137,12 +137,18 @@ public class TwainScannerService : IScannerService, IDisposable
 
             ApplyCaps(src);
 
-            // Cap transfers at one page in single mode. Some devices refuse the cap; that is
+            // Cap transfers at one page in single mode; a duplex request turns on the source's
+            // duplex so each sheet gives its front and back. Some devices refuse a cap; that is
             // logged and the scan goes on (extra pages are ignored in OnTransferred).
             if (!duplex)
             {
                 try { src.Capabilities.CapXferCount.SetValue(1); }
                 catch (Exception ex) { ScanLog.Write("TWAIN: XferCount=1 refused: " + ex.Message); }
+            }
+            else
+            {
+                try { src.Capabilities.CapDuplexEnabled.SetValue(BoolType.True); }
+                catch (Exception ex) { ScanLog.Write("TWAIN: DuplexEnabled refused: " + ex.Message); }
             }
 
             var mode = showUi ? SourceEnableMode.ShowUI : SourceEnableMode.NoUI;

@@ -386,7 +386,7 @@ public partial class SettingsWindow : Window
             StatusBlock.Text = L("Set_EnterAppId");
             return;
         }
-        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), new System.Net.Http.HttpClient());
+        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), App.Http);
         var url = svc.BuildUserConsentUrl();
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         StatusBlock.Text = L("Set_ConsentOpened");
@@ -404,7 +404,7 @@ public partial class SettingsWindow : Window
         try
         {
             StatusBlock.Text = L("Set_Exchanging");
-            var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), new System.Net.Http.HttpClient());
+            var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), App.Http);
             // The refresh token is stored and saved before policies are fetched. A failed policy
             // lookup then cannot lose a successful connection.
             var (refresh, access) = await svc.ExchangeAuthCodeAsync(code);
@@ -470,7 +470,7 @@ public partial class SettingsWindow : Window
         // The service is built from the options just applied, so unsaved keys and tokens take part
         // in the call.
         ApplyFields();   // 방금 입력한 키·토큰으로 호출하도록
-        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), new System.Net.Http.HttpClient());
+        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), App.Http);
         if (!svc.IsConfigured)
         {
             StatusBlock.Text = L("Set_ConnectEbayFirst");
@@ -497,7 +497,7 @@ public partial class SettingsWindow : Window
         // what was just entered.
         App.Settings.Save();
         App.RebuildEbay();
-        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), new System.Net.Http.HttpClient());
+        var svc = new EbayService(_ebay, new EbayDescriptionBuilder(App.EbayTemplate, _ebay), App.Http);
         if (!svc.IsConfigured)
         {
             StatusBlock.Text = L("Set_ConnectEbayFirst");

@@ -65,8 +65,8 @@ public partial class SplashWindow : Window
             var bytes = await _svc.DownloadBannerAsync(info.ImageUrl);
             if (bytes is null) return;
             // Shown before writing the cache, so a failed disk write still leaves the fresh banner
-            // visible.
-            ShowBanner(bytes, info.LinkUrl);
+            // visible; bytes that don't decode never replace the cached banner.
+            if (!ShowBanner(bytes, info.LinkUrl)) return;
             // Cache write failures are ignored; the next successful refresh overwrites both files.
             try
             {
@@ -78,7 +78,7 @@ public partial class SplashWindow : Window
         catch { /* 落后的旗比没有强 */ }
     }
 
-    private void ShowBanner(byte[] bytes, string link)
+    private bool ShowBanner(byte[] bytes, string link)
     {
         try
         {
@@ -100,8 +100,9 @@ public partial class SplashWindow : Window
             // The link is only updated after the image decodes, so a click never opens a link for
             // a banner that failed to show.
             _bannerLink = link;
+            return true;
         }
-        catch { /* 缓存或下载的字节不可解码 — 不陪葬启动 */ }
+        catch { return false; /* 缓存或下载的字节不可解码 — 不陪葬启动 */ }
     }
 
     private void Banner_Click(object sender, RoutedEventArgs e)

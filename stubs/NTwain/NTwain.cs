@@ -43,6 +43,12 @@ namespace NTwain.Data
         Cancel
     }
 
+    public enum BoolType
+    {
+        False,
+        True
+    }
+
     public enum PixelType
     {
         BlackWhite,
@@ -123,6 +129,7 @@ namespace NTwain
     public class Capabilities
     {
         public Capability<int> CapXferCount { get; } = new();
+        public Capability<BoolType> CapDuplexEnabled { get; } = new();
         public Capability<TWFix32> ICapXResolution { get; } = new();
         public Capability<TWFix32> ICapYResolution { get; } = new();
         public Capability<PixelType> ICapPixelType { get; } = new();

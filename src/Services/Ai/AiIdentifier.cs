@@ -129,9 +129,9 @@ namespace CardScanSeller.Services.Ai
         /// </summary>
         private static bool Bool(JsonNode n, string k) { try { return n[k]?.GetValue<bool>() ?? false; } catch { return string.Equals(n[k]?.ToString(), "true", StringComparison.OrdinalIgnoreCase); } }
         /// <summary>
-        /// A numeric string such as "12.5" is parsed with the current culture; anything else gives
-        /// 0.
+        /// A numeric string such as "12.5" is parsed with a dot decimal, whatever the machine's
+        /// culture; anything else gives 0.
         /// </summary>
-        private static double Num(JsonNode n, string k) { try { return n[k]?.GetValue<double>() ?? 0; } catch { return double.TryParse(n[k]?.ToString(), out var d) ? d : 0; } }
+        private static double Num(JsonNode n, string k) { try { return n[k]?.GetValue<double>() ?? 0; } catch { return double.TryParse(n[k]?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0; } }
     }
 }

@@ -96,7 +96,10 @@ public class CustomImageHost : IImageHost
         if (!IsConfigured || !File.Exists(localPath)) return null;
         using var form = new MultipartFormDataContent();
         var fileContent = new ByteArrayContent(await File.ReadAllBytesAsync(localPath, ct));
-        fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg");
+        fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(Path.GetExtension(localPath).ToLowerInvariant() switch
+        {
+            ".png" => "image/png", ".webp" => "image/webp", ".gif" => "image/gif", _ => "image/jpeg",
+        });
         // The endpoint receives the bytes in form field "image" under the local file name.
         form.Add(fileContent, "image", Path.GetFileName(localPath));
         var req = new HttpRequestMessage(HttpMethod.Post, _opt.CustomUploadUrl) { Content = form };
