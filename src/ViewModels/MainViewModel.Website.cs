@@ -14,7 +14,7 @@ namespace CardScanSeller.ViewModels;
 /// <summary>Website publishing, grades, phone import, offers, plan info and the background sync.</summary>
 public partial class MainViewModel
 {
-    // Phone-inbox image downloads; App keeps its shared client to itself.
+    // Phone-inbox image downloads, on a client of their own with a shorter timeout than App.Http.
     private static readonly HttpClient DownloadHttp = new() { Timeout = TimeSpan.FromSeconds(60) };
     // A slow sync must not overlap the next tick (a sale would be recorded twice).
     private bool _autoSyncBusy;
