@@ -26,7 +26,7 @@ public class AppDbContextTests
             Assert.Equal(12.50m, a.Price);
             Assert.Equal([CardSide.Front, CardSide.Back], a.Images.OrderBy(i => i.Side).Select(i => i.Side));
             Assert.Equal((a.Id, 1.25m), (a.Listing!.CardId, a.Listing.SaleFee));
-            // As MainViewModel.2.cs asks whether an order's fee is already recorded.
+            // As MainViewModel.SyncAndDelete.cs asks whether an order's fee is already recorded.
             Assert.True(db.Listings.Any(l => l.OrderId == "O1" && l.SaleFee > 0));
             Assert.False(db.Listings.Any(l => l.OrderId == "O2" && l.SaleFee > 0));
 
