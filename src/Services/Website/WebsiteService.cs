@@ -230,7 +230,7 @@ public class WebsiteService
 
             // Any 5xx is reported as a server error before the switch below looks at specific
             // codes.
-            if (code is >= 500)
+            if (code >= 500)
             {
                 return new TestResult
                 {
@@ -318,9 +318,9 @@ public class WebsiteService
             return new PriceSuggestion
             {
                 Success = true,
-                Low = D(n?["low"]),
-                Median = D(n?["median"]),
-                High = D(n?["high"]),
+                Low = ReadDecimal(n?["low"]),
+                Median = ReadDecimal(n?["median"]),
+                High = ReadDecimal(n?["high"]),
                 Count = int.TryParse(n?["count"]?.ToString(), out var c) ? c : 0,
                 Source = n?["source"]?.ToString() ?? "",
             };
@@ -387,20 +387,20 @@ public class WebsiteService
                 return new GradePull { Success = false, Error = "Empty response." };
             }
 
-            static string S(JsonNode n, string k) => n[k]?.ToString() ?? "";
+            static string Str(JsonNode n, string k) => n[k]?.ToString() ?? "";
 
             var pull = new GradePull
             {
                 Success = true,
-                Grade = TrimGrade(S(d, "finalGrade")),
-                AiGrade = TrimGrade(S(d, "aiGradeEstimate")),
-                Status = S(d, "status"),
-                Centering = S(d, "centeringScore"),
-                Corners = S(d, "cornersScore"),
-                Edges = S(d, "edgesScore"),
-                Surface = S(d, "surfaceScore"),
-                SlabFront = string.IsNullOrWhiteSpace(S(d, "slabFrontImage")) ? null : S(d, "slabFrontImage"),
-                SlabBack = string.IsNullOrWhiteSpace(S(d, "slabBackImage")) ? null : S(d, "slabBackImage"),
+                Grade = TrimGrade(Str(d, "finalGrade")),
+                AiGrade = TrimGrade(Str(d, "aiGradeEstimate")),
+                Status = Str(d, "status"),
+                Centering = Str(d, "centeringScore"),
+                Corners = Str(d, "cornersScore"),
+                Edges = Str(d, "edgesScore"),
+                Surface = Str(d, "surfaceScore"),
+                SlabFront = string.IsNullOrWhiteSpace(Str(d, "slabFrontImage")) ? null : Str(d, "slabFrontImage"),
+                SlabBack = string.IsNullOrWhiteSpace(Str(d, "slabBackImage")) ? null : Str(d, "slabBackImage"),
             };
             // A missing or non-array "defects" gives no defect photos; entries without a photo URL
             // are skipped.
@@ -518,8 +518,8 @@ public class WebsiteService
                     Card = o["cardName"]?.ToString() ?? "",
                     DesktopSku = o["desktopSku"]?.ToString() ?? "",
                     Buyer = o["buyerName"]?.ToString() ?? "",
-                    Amount = D(o["offerAmount"]),
-                    Counter = D(o["counterAmount"]),
+                    Amount = ReadDecimal(o["offerAmount"]),
+                    Counter = ReadDecimal(o["counterAmount"]),
                     Status = o["status"]?.ToString() ?? "",
                 });
             }
@@ -544,7 +544,7 @@ public class WebsiteService
                     DesktopSku = s["desktopSku"]?.ToString() ?? "",
                     CardName = s["cardName"]?.ToString() ?? "",
                     Quantity = int.TryParse(s["quantity"]?.ToString(), out var q) && q > 0 ? q : 1,
-                    PricePerItem = D(s["pricePerItem"]),
+                    PricePerItem = ReadDecimal(s["pricePerItem"]),
                     SoldAt = s["soldAt"]?.ToString() ?? "",
                     PaymentStatus = s["paymentStatus"]?.ToString() ?? "",
                 });
@@ -663,28 +663,28 @@ public class WebsiteService
                         DesktopSku = sku,
                         CardName = c["cardName"]?.ToString() ?? "",
                         FinalGrade = c["finalGrade"]?.ToString() ?? "",
-                        Centering = J(c["centeringScore"]),
-                        Corners = J(c["cornersScore"]),
-                        Edges = J(c["edgesScore"]),
-                        Surface = J(c["surfaceScore"]),
+                        Centering = ScoreText(c["centeringScore"]),
+                        Corners = ScoreText(c["cornersScore"]),
+                        Edges = ScoreText(c["edgesScore"]),
+                        Surface = ScoreText(c["surfaceScore"]),
                         SerialNumber = c["serialNumber"]?.ToString() ?? "",
                         TrackingCode = c["trackingCode"]?.ToString() ?? "",
                         CertificateUrl = c["certificateUrl"]?.ToString() ?? "",
                         GradingStatus = c["gradingStatus"]?.ToString() ?? "",
                         UpdatedAt = c["updatedAt"]?.ToString() ?? "",
-                        AiGrade = !string.IsNullOrWhiteSpace(aiLabel) ? aiLabel : J(c["aiGradeEstimate"]),
+                        AiGrade = !string.IsNullOrWhiteSpace(aiLabel) ? aiLabel : ScoreText(c["aiGradeEstimate"]),
                         AiConfidence = double.TryParse(c["aiConfidence"]?.ToString(),
                             System.Globalization.NumberStyles.Any,
                             System.Globalization.CultureInfo.InvariantCulture, out var cf) ? cf : 0,
-                        Price = D(c["price"]),
+                        Price = ReadDecimal(c["price"]),
                         ListingStatus = c["listingStatus"]?.ToString() ?? "",
                         OnEbay = c["onEbay"]?.ToString() is "1" or "true" or "True",
                         AuctionStatus = c["auctionStatus"]?.ToString() ?? "",
-                        AuctionCurrentBid = D(c["auctionCurrentBid"]),
-                        AuctionWinningBid = D(c["auctionWinningBid"]),
+                        AuctionCurrentBid = ReadDecimal(c["auctionCurrentBid"]),
+                        AuctionWinningBid = ReadDecimal(c["auctionWinningBid"]),
                         AuctionBidCount = int.TryParse(c["auctionBidCount"]?.ToString(), out var ab) ? ab : 0,
                         AuctionEndsAt = c["auctionEndsAt"]?.ToString() ?? "",
-                        SoldAmount = D(c["soldAmount"]),
+                        SoldAmount = ReadDecimal(c["soldAmount"]),
                     });
                 }
             }
@@ -1276,7 +1276,7 @@ public class WebsiteService
             }
         }
 
-        static bool Bl(JsonObject o, string key)
+        static bool Bool(JsonObject o, string key)
         {
             var n = o[key];
             if (n == null)
@@ -1327,8 +1327,8 @@ public class WebsiteService
                 Insert = Str(o, "insert"),
                 PrintRun = Str(o, "printRun"),
                 SerialNumber = Str(o, "serialNumber"),
-                Rookie = Bl(o, "rookie"),
-                Autograph = Bl(o, "autograph"),
+                Rookie = Bool(o, "rookie"),
+                Autograph = Bool(o, "autograph"),
                 Grader = Str(o, "grader"),
                 Grade = Str(o, "grade"),
                 CertNumber = Str(o, "certNumber"),
@@ -1713,13 +1713,13 @@ public class WebsiteService
     }
 
     /// <summary>Lenient decimal read (number or numeric string); 0 when missing or unparseable.</summary>
-    internal static decimal D(JsonNode? v) =>
+    internal static decimal ReadDecimal(JsonNode? v) =>
         decimal.TryParse(v?.ToString(), System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
 
     /// <summary>Score as text: positive numbers trimmed ("8.50" → "8.5"), zero or
     /// negative → "", anything else as sent.</summary>
-    internal static string J(JsonNode? v)
+    internal static string ScoreText(JsonNode? v)
     {
         if (v == null)
         {
