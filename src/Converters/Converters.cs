@@ -21,7 +21,7 @@ public class CardStatusChipsConverter : IValueConverter
     private static readonly SolidColorBrush Purple = B(0x7E, 0x57, 0xC2);
     private static readonly SolidColorBrush Red = B(0xD3, 0x2F, 0x2F);
     private static readonly SolidColorBrush Dark = B(0x60, 0x7D, 0x8B);
-    private static readonly SolidColorBrush Amber = B(0x8D, 0x6E, 0x63);
+    private static readonly SolidColorBrush Brown = B(0x8D, 0x6E, 0x63);
     private static readonly SolidColorBrush Indigo = B(0x5C, 0x6B, 0xC0);
     private static readonly SolidColorBrush Slate = B(0x45, 0x5A, 0x64);
     private static readonly SolidColorBrush Warn = B(0xEF, 0x6C, 0x00);
@@ -40,7 +40,7 @@ public class CardStatusChipsConverter : IValueConverter
     private static readonly Brush GHolo = MakeHolo();
     private static readonly Effect HoloGlow = new DropShadowEffect
     {
-        Color = Color.FromRgb(0xD4, 0xAF, 0x37),
+        Color = GGold.Color,
         BlurRadius = 10,
         ShadowDepth = 0,
         Opacity = 0.75
@@ -219,7 +219,7 @@ public class CardStatusChipsConverter : IValueConverter
 
         if (card.Rookie) chips.Add(Solid("RC", Blue));
         if (card.HandSigned) chips.Add(Solid("AUTO", Green));
-        if (!string.IsNullOrWhiteSpace(card.Memorabilia)) chips.Add(Solid("MEM", Amber));
+        if (!string.IsNullOrWhiteSpace(card.Memorabilia)) chips.Add(Solid("MEM", Brown));
         if (!string.IsNullOrWhiteSpace(card.SerialNumber)) chips.Add(Solid("SER", Indigo));
         return chips;
     }
@@ -354,7 +354,7 @@ public class StatusToTextConverter : IValueConverter
 {
     public object Convert(object value, Type t, object p, CultureInfo c)
         => value is CardStatus s
-            ? (object)(s switch
+            ? (s switch
             {
                 CardStatus.Draft => L("St_Draft"),
                 CardStatus.ReadyToList => L("St_Ready"),
@@ -363,7 +363,7 @@ public class StatusToTextConverter : IValueConverter
                 CardStatus.Archived => L("St_Archived"),
                 _ => value?.ToString() ?? ""
             })
-            : (object)(value?.ToString() ?? "");
+            : (value?.ToString() ?? "");
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();
     private static string L(string k) => Loc.Instance[k];
 }
@@ -437,9 +437,8 @@ public class NavActiveBrushConverter : IValueConverter
         if (!active) return System.Windows.Media.Brushes.Transparent;
         // Uses the app's AccentBrush when it exists and falls back to a fixed blue when it is
         // missing or there is no running application.
-        var b = System.Windows.Application.Current?.TryFindResource("AccentBrush") as Brush
+        return System.Windows.Application.Current?.TryFindResource("AccentBrush") as Brush
               ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1E, 0x88, 0xE5));
-        return b;
     }
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }

@@ -332,7 +332,7 @@ public partial class MainViewModel
     {
         var w = new SettingsWindow { Owner = Application.Current?.MainWindow };
         w.ShowDialog();
-        if (w.RestoredBackup) LoadCards();
+        if (w.DataWasReset) LoadCards();
         LoadBlocks();
     }
 }

@@ -262,7 +262,7 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>데이터를 초기화했으면 true</summary>
-    public bool RestoredBackup { get; private set; } = false;
+    public bool DataWasReset { get; private set; } = false;
 
     // ===================================================================
     // 종합 백업 / 복원 (ZIP 1개)
@@ -281,11 +281,11 @@ public partial class SettingsWindow : Window
         {
             CatalogIo.BackupZip(dlg.FileName);
             ActivityLogger.Log(Models.ActivityType.Card, "Backup created", dlg.FileName, "OK");
-            MessageBox.Show(this, string.Format(L2("Mv_BackupDone"), dlg.FileName), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, string.Format(L("Mv_BackupDone"), dlg.FileName), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L2("Mv_BackupFailed"), ex.Message), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, string.Format(L("Mv_BackupFailed"), ex.Message), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -295,25 +295,25 @@ public partial class SettingsWindow : Window
         if (dlg.ShowDialog() != true) return;
         // The overwrite confirmation comes only after a file is picked. Cancelling either step
         // does nothing.
-        if (MessageBox.Show(this, L2("Mv_RestoreConfirm"), L2("Dlg_Confirm"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        if (MessageBox.Show(this, L("Mv_RestoreConfirm"), L("Dlg_Confirm"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         try
         {
             CatalogIo.RestoreZip(dlg.FileName);
             ActivityLogger.Log(Models.ActivityType.Card, "Backup restored", dlg.FileName, "OK");
-            MessageBox.Show(this, L2("Mv_RestoreDone"), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, L("Mv_RestoreDone"), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Information);
             // After a restore the app restarts so the restored data is loaded fresh.
             RestartApp();
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L2("Mv_RestoreFailed"), ex.Message), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, string.Format(L("Mv_RestoreFailed"), ex.Message), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
     /// <summary>자동 백업 폴더 선택</summary>
     private void ChooseAutoBackup_Click(object sender, RoutedEventArgs e)
     {
-        using var dlg = new System.Windows.Forms.FolderBrowserDialog { Description = L2("Set_AutoBackup") };
+        using var dlg = new System.Windows.Forms.FolderBrowserDialog { Description = L("Set_AutoBackup") };
         // The dialog opens at the current auto-backup folder when one is set.
         if (!string.IsNullOrWhiteSpace(App.Settings.Current.Ui.AutoBackupFolder)) dlg.SelectedPath = App.Settings.Current.Ui.AutoBackupFolder;
         if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -336,32 +336,27 @@ public partial class SettingsWindow : Window
     private void ResetData_Click(object sender, RoutedEventArgs e)
     {
         // 2단계 확인 (실수 방지 — 위험한 작업은 한 번은 모자람)
-        if (MessageBox.Show(this, L2("Set_ResetConfirm1"),
-                L2("Set_ResetData"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
-        if (MessageBox.Show(this, L2("Set_ResetConfirm2"),
-                L2("Set_ResetData"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+        if (MessageBox.Show(this, L("Set_ResetConfirm1"),
+                L("Set_ResetData"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+        if (MessageBox.Show(this, L("Set_ResetConfirm2"),
+                L("Set_ResetData"), MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         try
         {
             string autoPath = CatalogIo.ResetAllData();
             // This flag tells the caller that the data was reset. It is set only after
             // ResetAllData returns without error.
-            RestoredBackup = true;
+            DataWasReset = true;
             ActivityLogger.Log(Models.ActivityType.Card, "Data reset", autoPath, "OK");
             MessageBox.Show(this,
-                string.IsNullOrWhiteSpace(autoPath) ? L2("Set_ResetDone") : string.Format(L2("Set_ResetDoneBackup"), autoPath),
-                L2("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Information);
+                string.IsNullOrWhiteSpace(autoPath) ? L("Set_ResetDone") : string.Format(L("Set_ResetDoneBackup"), autoPath),
+                L("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L2("Mv_RestoreFailed"), ex.Message),
-                L2("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, string.Format(L("Mv_RestoreFailed"), ex.Message),
+                L("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
-
-    /// <summary>
-    /// L2 does the same lookup as L.
-    /// </summary>
-    private static string L2(string key) => Localization.Loc.Instance[key];
 
     private void SelectScanner_Click(object sender, RoutedEventArgs e)
     {
@@ -817,7 +812,7 @@ public partial class SettingsWindow : Window
         string target = string.Equals(new DirectoryInfo(picked.TrimEnd(Path.DirectorySeparatorChar)).Name,
                                       "CardScanSeller", StringComparison.OrdinalIgnoreCase)
             ? picked : Path.Combine(picked, "CardScanSeller");
-        if (Same(target, AppPaths.DataDirectory)) { StatusBlock.Text = L("Set_DataFolderSame"); return; }
+        if (SamePath(target, AppPaths.DataDirectory)) { StatusBlock.Text = L("Set_DataFolderSame"); return; }
         // A target that already holds cards.db is refused, so existing data there is never
         // overwritten.
         if (Directory.Exists(target) && File.Exists(Path.Combine(target, "cards.db")))
@@ -837,7 +832,7 @@ public partial class SettingsWindow : Window
     /// Paths are compared in full form, ignoring case and a trailing separator. For example,
     /// "C:\x\" equals "c:\X".
     /// </summary>
-    private static bool Same(string a, string b) =>
+    private static bool SamePath(string a, string b) =>
         string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar),
                       Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 
