@@ -318,9 +318,9 @@ public class WebsiteService
             return new PriceSuggestion
             {
                 Success = true,
-                Low = ReadDecimal(n?["low"]),
-                Median = ReadDecimal(n?["median"]),
-                High = ReadDecimal(n?["high"]),
+                Low = ToDec(n?["low"]),
+                Median = ToDec(n?["median"]),
+                High = ToDec(n?["high"]),
                 Count = int.TryParse(n?["count"]?.ToString(), out var c) ? c : 0,
                 Source = n?["source"]?.ToString() ?? "",
             };
@@ -518,8 +518,8 @@ public class WebsiteService
                     Card = o["cardName"]?.ToString() ?? "",
                     DesktopSku = o["desktopSku"]?.ToString() ?? "",
                     Buyer = o["buyerName"]?.ToString() ?? "",
-                    Amount = ReadDecimal(o["offerAmount"]),
-                    Counter = ReadDecimal(o["counterAmount"]),
+                    Amount = ToDec(o["offerAmount"]),
+                    Counter = ToDec(o["counterAmount"]),
                     Status = o["status"]?.ToString() ?? "",
                 });
             }
@@ -544,7 +544,7 @@ public class WebsiteService
                     DesktopSku = s["desktopSku"]?.ToString() ?? "",
                     CardName = s["cardName"]?.ToString() ?? "",
                     Quantity = int.TryParse(s["quantity"]?.ToString(), out var q) && q > 0 ? q : 1,
-                    PricePerItem = ReadDecimal(s["pricePerItem"]),
+                    PricePerItem = ToDec(s["pricePerItem"]),
                     SoldAt = s["soldAt"]?.ToString() ?? "",
                     PaymentStatus = s["paymentStatus"]?.ToString() ?? "",
                 });
@@ -676,15 +676,15 @@ public class WebsiteService
                         AiConfidence = double.TryParse(c["aiConfidence"]?.ToString(),
                             System.Globalization.NumberStyles.Any,
                             System.Globalization.CultureInfo.InvariantCulture, out var cf) ? cf : 0,
-                        Price = ReadDecimal(c["price"]),
+                        Price = ToDec(c["price"]),
                         ListingStatus = c["listingStatus"]?.ToString() ?? "",
                         OnEbay = c["onEbay"]?.ToString() is "1" or "true" or "True",
                         AuctionStatus = c["auctionStatus"]?.ToString() ?? "",
-                        AuctionCurrentBid = ReadDecimal(c["auctionCurrentBid"]),
-                        AuctionWinningBid = ReadDecimal(c["auctionWinningBid"]),
+                        AuctionCurrentBid = ToDec(c["auctionCurrentBid"]),
+                        AuctionWinningBid = ToDec(c["auctionWinningBid"]),
                         AuctionBidCount = int.TryParse(c["auctionBidCount"]?.ToString(), out var ab) ? ab : 0,
                         AuctionEndsAt = c["auctionEndsAt"]?.ToString() ?? "",
-                        SoldAmount = ReadDecimal(c["soldAmount"]),
+                        SoldAmount = ToDec(c["soldAmount"]),
                     });
                 }
             }
@@ -1711,11 +1711,6 @@ public class WebsiteService
             return null;
         }
     }
-
-    /// <summary>Lenient decimal read (number or numeric string); 0 when missing or unparseable.</summary>
-    internal static decimal ReadDecimal(JsonNode? v) =>
-        decimal.TryParse(v?.ToString(), System.Globalization.NumberStyles.Any,
-            System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
 
     /// <summary>Score as text: positive numbers trimmed ("8.50" → "8.5"), zero or
     /// negative → "", anything else as sent.</summary>
