@@ -8,9 +8,9 @@ namespace CardScanSeller.Services;
 public static class SoldComps
 {
     /// <summary>
-    /// 130point vehicle base — append the already-built eBay URL, e.g.
-    /// SoldCompsLink.Navigate("https://130point.com/sales/?ebay_url_overwrite=" +
-    /// Uri.EscapeDataString(SoldComps.EbaySoldUrl(card))).
+    /// 130point sales page — append the already-built eBay URL, e.g.
+    /// HundredThirtyPointUrl + "?ebay_url_overwrite=" +
+    /// Uri.EscapeDataString(SoldComps.EbaySoldUrl(card)).
     /// </summary>
     public const string HundredThirtyPointUrl = "https://130point.com/sales/";
 
@@ -37,16 +37,16 @@ public static class SoldComps
     public static string BuildQuery(Card c)
     {
         var parts = new List<string>();
-        void q(string? s) { s = s?.Trim(); if (!string.IsNullOrEmpty(s)) parts.Add(s); }
+        void Add(string? s) { s = s?.Trim(); if (!string.IsNullOrEmpty(s)) parts.Add(s); }
 
-        q(c.Year);
-        q(c.SetName);
-        q(c.Player);
-        if (!string.IsNullOrWhiteSpace(c.CardNumber)) q("#" + c.CardNumber.Trim().TrimStart('#'));
-        q(c.Parallel);
-        q(c.Variation);
-        q(c.Insert);
-        if (IsThirdPartyGraded(c)) { q(c.Grader); q(c.Grade); }
+        Add(c.Year);
+        Add(c.SetName);
+        Add(c.Player);
+        if (!string.IsNullOrWhiteSpace(c.CardNumber)) Add("#" + c.CardNumber.Trim().TrimStart('#'));
+        Add(c.Parallel);
+        Add(c.Variation);
+        Add(c.Insert);
+        if (IsThirdPartyGraded(c)) { Add(c.Grader); Add(c.Grade); }
 
         // De-dupe repeated tokens — keep first-seen order.
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -32,14 +32,14 @@ public partial class MainViewModel : ObservableObject
                 // keyed by SKU.
                 foreach (var c in db.Cards.Include(c => c.Listing).Where(c => c.Sku != "" && !c.IsDeleted).ToList())
                 {
-                    if (!r.OfferStatusBySku.TryGetValue(c.Sku, out var formatStatus)) continue;
+                    if (!r.OfferStatusBySku.TryGetValue(c.Sku, out var offerStatus)) continue;
                     c.Listing ??= new Listing { CardId = c.Id, Sku = c.Sku };
                     // A fresh sale is the "Sold"/"Shipped" edit below (it's its own status);
                     // a late offer refresh must not down-grade it to plain "Sold".
                     if (c.Listing.Status is ListingStatus.Sold or ListingStatus.Shipped) continue;
                     // eBay's offer.status is PUBLISHED/UNPUBLISHED/INACTIVE.
                     // ENDED is its own status; paused/transient = Paused.
-                    var next = formatStatus.ToUpperInvariant() switch
+                    var next = offerStatus.ToUpperInvariant() switch
                     {
                         "PUBLISHED" => ListingStatus.Published,
                         "ENDED" => ListingStatus.Ended,

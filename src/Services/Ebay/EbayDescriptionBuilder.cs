@@ -154,7 +154,7 @@ public class EbayDescriptionBuilder
         if (!embedLocal || string.IsNullOrWhiteSpace(img.FilePath) || !File.Exists(img.FilePath)) return "";
         try
         {
-            var ct = Path.GetExtension(img.FilePath).ToLowerInvariant() switch
+            var contentType = Path.GetExtension(img.FilePath).ToLowerInvariant() switch
             {
                 ".png" => "image/png",
                 ".webp" => "image/webp",
@@ -162,7 +162,7 @@ public class EbayDescriptionBuilder
             };
             // Reads the whole file into the description, so the HTML grows by about a third more
             // than the image size.
-            return "data:" + ct + ";base64," + Convert.ToBase64String(File.ReadAllBytes(img.FilePath));
+            return "data:" + contentType + ";base64," + Convert.ToBase64String(File.ReadAllBytes(img.FilePath));
         }
         catch { return ""; }
     }

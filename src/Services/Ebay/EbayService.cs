@@ -172,8 +172,7 @@ public class EbayService
         {
             // Not-opted-in is detected from the exception text, since every failure arrives here
             // as a message string.
-            bool notOptedIn = IsNotOptedIn(ex.Message);
-            if (notOptedIn)
+            if (IsNotOptedIn(ex.Message))
             {
                 return new BusinessPolicies { Success = false, NotOptedIn = true, Error = ex.Message };
             }
@@ -644,7 +643,7 @@ public class EbayService
 
     // -------------------------------------------------------------- tracking
 
-    /// <summary>Upload a tracking number to eBay using the stored <see cref="ListingOverrides.OrderId"/>.
+    /// <summary>Upload a tracking number to eBay using the stored <see cref="Listing.OrderId"/>.
     /// If no orderId is stored yet, run a sales sync first. An empty <paramref name="carrier"/>
     /// is sent as "Other".</summary>
     public async Task<ActionResult> UploadTrackingAsync(Card card, string carrier, string trackingNumber, CancellationToken ct = default)
@@ -667,21 +666,21 @@ public class EbayService
             // error.
             JsonNode? order = await SendJsonAsync(HttpMethod.Get, orderUrl, token, null, ct, allowNotFound: false);
             var lineItems = order?["lineItems"] as JsonArray ?? new JsonArray();
-            var skuArray = new JsonArray();
+            var lineItemRefs = new JsonArray();
             foreach (var li in lineItems)
             {
                 string? id = li?["lineItemId"]?.GetValue<string>();
-                if (!string.IsNullOrWhiteSpace(id)) skuArray.Add(new JsonObject { ["lineItemId"] = id });
+                if (!string.IsNullOrWhiteSpace(id)) lineItemRefs.Add(new JsonObject { ["lineItemId"] = id });
             }
 
             // All line items of the order get the same tracking number, not only the one for this
             // card.
-            if (skuArray.Count == 0)
+            if (lineItemRefs.Count == 0)
                 return new ActionResult { Success = false, Error = "Order has no line items." };
 
             var body = new JsonObject
             {
-                ["lineItems"] = skuArray,
+                ["lineItems"] = lineItemRefs,
                 ["shippedDate"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.000Z", System.Globalization.CultureInfo.InvariantCulture),
                 ["shippingCarrierCode"] = string.IsNullOrWhiteSpace(carrier) ? "Other" : carrier,
                 ["trackingNumber"] = trackingNumber
@@ -837,7 +836,7 @@ public class EbayService
                 System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal t) ? t : 0m;
             // A missing or unparsable creation date leaves SoldUtc null rather than a made-up
             // time. The parse uses the current culture and the result is converted to UTC.
-            DateTime? sold = DateTime.TryParse(o["creationDate"]?.ToString(), out DateTime dt) ? dt.ToUniversalTime() : (DateTime?)null;
+            DateTime? sold = DateTime.TryParse(o["creationDate"]?.ToString(), out DateTime dt) ? dt.ToUniversalTime() : null;
             string ffStatus = o["orderFulfillmentStatus"]?.GetValue<string>() ?? "";
             string buyer = o["buyer"]?["username"]?.GetValue<string>() ?? "";
             var fsi = o["fulfillmentStartInstructions"] as JsonArray;

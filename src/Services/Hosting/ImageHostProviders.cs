@@ -23,10 +23,10 @@ public class TelleroImageHost : IImageHost
         // A missing session, lost auth or missing file returns null rather than throwing.
         if (web is null || !web.HasAuth || !File.Exists(localPath)) return null;
         var original = await File.ReadAllBytesAsync(localPath, ct);
-        var (data, ctType, filename) = UploadResizer.Prepare(localPath, original);
+        var (data, contentType, filename) = UploadResizer.Prepare(localPath, original);
         // The image is sent inline as a base64 data URI in JSON, so the body is about a third
         // larger than the bytes.
-        var body = new JsonObject { ["image"] = $"data:{ctType};base64,{Convert.ToBase64String(data)}", ["filename"] = filename };
+        var body = new JsonObject { ["image"] = $"data:{contentType};base64,{Convert.ToBase64String(data)}", ["filename"] = filename };
         var req = new HttpRequestMessage(HttpMethod.Post, web.ApiBaseUrl + "/upload")
             { Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json") };
         req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + web.AuthToken);

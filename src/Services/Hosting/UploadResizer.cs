@@ -12,7 +12,7 @@ public static class UploadResizer
     public static (byte[] data, string contentType, string filename) Prepare(string localPath, byte[] original)
     {
         var ext = Path.GetExtension(localPath).ToLowerInvariant();
-        var ct = ext switch
+        var contentType = ext switch
         {
             ".png" => "image/png",
             ".webp" => "image/webp",
@@ -20,7 +20,7 @@ public static class UploadResizer
             _ => "image/jpeg",
         };
         // GIFs pass through untouched, since the re-encode below keeps only the first frame.
-        if (ext == ".gif") return (original, ct, Path.GetFileName(localPath));
+        if (ext == ".gif") return (original, contentType, Path.GetFileName(localPath));
 
         try
         {
@@ -29,7 +29,7 @@ public static class UploadResizer
             var frame = decoder.Frames[0];
             var maxEdgePx = Math.Max(frame.PixelWidth, frame.PixelHeight);
             if (maxEdgePx <= MaxEdge)
-                return (original, ct, Path.GetFileName(localPath));
+                return (original, contentType, Path.GetFileName(localPath));
 
             // Both axes use one scale, so the aspect ratio is kept: 4000×3000 gives 0.5 and
             // becomes 2000×1500.
@@ -46,7 +46,7 @@ public static class UploadResizer
         catch
         {
             // A decode or encode failure sends the original bytes instead of failing the upload.
-            return (original, ct, Path.GetFileName(localPath));
+            return (original, contentType, Path.GetFileName(localPath));
         }
     }
 }
