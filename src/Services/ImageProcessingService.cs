@@ -66,8 +66,8 @@ public class ImageProcessingService
 
             if (largestContour != null)
             {
-                var openArea = Cv2.ContourArea(largestContour);
-                if (openArea >= imageArea * minAreaFraction)
+                var largestArea = Cv2.ContourArea(largestContour);
+                if (largestArea >= imageArea * minAreaFraction)
                 {
                     var rect = Cv2.MinAreaRect(largestContour);
                     bestQuad = rect.Points();
@@ -127,14 +127,14 @@ public class ImageProcessingService
         if (dstW < 10 || dstH < 10) return source.Clone();
 
         // The output is always portrait: a quad that is wider than tall is rotated a quarter turn.
-        bool swappedFromPortrait = dstW > dstH;
-        int longSide = swappedFromPortrait ? dstW : dstH;
+        bool isLandscape = dstW > dstH;
+        int longSide = isLandscape ? dstW : dstH;
         int shortSide = dstW > dstH ? dstH : dstW;
 
         // For a landscape quad the detected top-left maps to the output's top-right, which turns
         // the image a quarter turn clockwise. For example, a 300×200 quad becomes a 200-wide by
         // 300-tall image.
-        Point2f[] destPoints = swappedFromPortrait
+        Point2f[] destPoints = isLandscape
             ? new[]
             {
                 new Point2f(shortSide, 0),
@@ -322,10 +322,10 @@ public class ImageProcessingService
         if (means.Count < total * 3 / 10) return false;
         means.Sort();   // single bad patches are outliers; the median survives
         bed = means[means.Count / 2];
-        double b2 = bed;
+        double median = bed;
         // At least half the flat patches must lie within 10 gray levels of the median. Otherwise
         // the border is too mixed to name a bed value.
-        return means.Count(v => Math.Abs(v - b2) <= 10) >= means.Count / 2;
+        return means.Count(v => Math.Abs(v - median) <= 10) >= means.Count / 2;
     }
 
     /// <summary>
@@ -347,22 +347,22 @@ public class ImageProcessingService
         if (b.Bottom + gap + ring <= H) patches.Add(new Rect(b.Left, b.Bottom + gap, b.Width, ring));
 
         // Textured rings (sleeve, card art) can't speak for the bed and are left out.
-        var bright = new List<double>();
+        var flatMeans = new List<double>();
         foreach (var r in patches)
         {
             using var m = new Mat(gray, r);
             Cv2.MeanStdDev(m, out var mean, out var sd);
-            if (sd.Val0 < 15) bright.Add(mean.Val0);
+            if (sd.Val0 < 15) flatMeans.Add(mean.Val0);
         }
-        if (bright.Count < 2) return false;            // a lone flat ring is not trusted
-        bright.Sort();
+        if (flatMeans.Count < 2) return false;            // a lone flat ring is not trusted
+        flatMeans.Sort();
         // The two closest flat ring means are taken, on the view that two agreeing sides are more
         // likely bed than card art.
-        double bestGap = double.MaxValue, arg = 0;
-        for (int i = 1; i < bright.Count; i++)
-            if (bright[i] - bright[i - 1] < bestGap) { bestGap = bright[i] - bright[i - 1]; arg = (bright[i] + bright[i - 1]) / 2; }
+        double bestGap = double.MaxValue, mid = 0;
+        for (int i = 1; i < flatMeans.Count; i++)
+            if (flatMeans[i] - flatMeans[i - 1] < bestGap) { bestGap = flatMeans[i] - flatMeans[i - 1]; mid = (flatMeans[i] + flatMeans[i - 1]) / 2; }
         if (bestGap > 10) return false;
-        bed = arg;
+        bed = mid;
         return true;
     }
 
@@ -475,7 +475,7 @@ public class ImageProcessingService
         int pixL = TakenStep(FracLeft, halfGapLeft);
         int pixR = TakenStep(FracRight, halfGapRight);
         int pixT = TakenStep(FracTop, halfGapUp);
-        int pixO = TakenStep(FracBottom, halfGapDown);
+        int pixB = TakenStep(FracBottom, halfGapDown);
 
         // Extra framing allowance on every side, still within the caps.
         int pad = Math.Max(4, (int)(side * 0.015));
@@ -484,13 +484,13 @@ public class ImageProcessingService
         pixL = Math.Min(halfGapLeft, pixL + pad);
         pixR = Math.Min(halfGapRight, pixR + pad);
         pixT = Math.Min(halfGapUp, pixT + pad);
-        pixO = Math.Min(halfGapDown, pixO + pad);
+        pixB = Math.Min(halfGapDown, pixB + pad);
 
         // Diagnostics, written only when ProbeDebugPath is set.
         if (ProbeDebugPath != null)
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append($"card#{selfIndex} bed={bed:0.0} corners=[{string.Join(" ", corners.Select(p => $"({p.X:0},{p.Y:0})"))}] caps L{halfGapLeft} R{halfGapRight} T{halfGapUp} B{halfGapDown} stopRun={stopRun} grew L{pixL} R{pixR} T{pixT} B{pixO}\n  fracBelow:");
+            sb.Append($"card#{selfIndex} bed={bed:0.0} corners=[{string.Join(" ", corners.Select(p => $"({p.X:0},{p.Y:0})"))}] caps L{halfGapLeft} R{halfGapRight} T{halfGapUp} B{halfGapDown} stopRun={stopRun} grew L{pixL} R{pixR} T{pixT} B{pixB}\n  fracBelow:");
             for (int k = 1; k <= Math.Min(halfGapDown, 160); k += 8) sb.Append($" {k}:{FracRow(b.Bottom - 1 + k):0.00}");
             sb.Append('\n');
             // A failed diagnostic write is swallowed so logging can never stop a scan.
@@ -499,14 +499,14 @@ public class ImageProcessingService
 
         // The sum is zero only when every side's cap was zero, since the pad is otherwise at least
         // 4 px.
-        if (pixL + pixR + pixT + pixO == 0) return;   // nothing to grow: untouched
+        if (pixL + pixR + pixT + pixB == 0) return;   // nothing to grow: untouched
 
         // Move each corner outward by the growth of its two sides, clamped to the frame.
-        var q = corners.Select(detected => detected).ToArray();
+        var q = corners.ToArray();
         q[0].X -= pixL; q[0].Y -= pixT;
         q[1].X += pixR; q[1].Y -= pixT;
-        q[2].X += pixR; q[2].Y += pixO;
-        q[3].X -= pixL; q[3].Y += pixO;
+        q[2].X += pixR; q[2].Y += pixB;
+        q[3].X -= pixL; q[3].Y += pixB;
         // Corners are clamped to the last valid pixel on each axis.
         for (int k = 0; k < 4; k++) { q[k].X = Math.Max(0, Math.Min(W - 1, q[k].X)); q[k].Y = Math.Max(0, Math.Min(H - 1, q[k].Y)); }
 
@@ -517,7 +517,7 @@ public class ImageProcessingService
         d.Corners = q;
         // The new bounds are the pre-growth box widened by each side's growth. Later ordering uses
         // these grown bounds.
-        d.Bounds = new Rect(b.Left - pixL, b.Top - pixT, b.Width + pixL + pixR, b.Height + pixT + pixO);
+        d.Bounds = new Rect(b.Left - pixL, b.Top - pixT, b.Width + pixL + pixR, b.Height + pixT + pixB);
     }
 
     private static double BoxIoU(Rect a, Rect b)
@@ -529,8 +529,8 @@ public class ImageProcessingService
         double inter = (double)iw * ih;
         // This is the union area, so the function returns the intersection over union in the range
         // 0 to 1.
-        double aArea = (double)a.Width * a.Height + (double)b.Width * b.Height - inter;
-        return aArea <= 0 ? 0 : inter / aArea;
+        double union = (double)a.Width * a.Height + (double)b.Width * b.Height - inter;
+        return union <= 0 ? 0 : inter / union;
     }
 
     public class CropResult

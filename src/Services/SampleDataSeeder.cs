@@ -181,7 +181,7 @@ public static class SampleDataSeeder
         // The SKU counter starts at the total card count plus 1000 and is incremented before each
         // card, so with 5 cards present the first demo SKU is DEMO-01006. ClearDemo has already
         // run, so the count includes only non-demo cards.
-        int year = db.Cards.Count() + 1000;
+        int skuSeq = db.Cards.Count() + 1000;
         int created = 0;
         var baseTime = DateTime.UtcNow;
         // The target is split evenly over the 23 categories, and the first rem batches in shuffled
@@ -216,7 +216,7 @@ public static class SampleDataSeeder
             for (int i = 0; i < count; i++)
             {
                 var st = statusWeights[rnd.Next(statusWeights.Length)];
-                year++;
+                skuSeq++;
                 var c = new Card
                 {
                     Category = entry.Cat,
@@ -232,7 +232,7 @@ public static class SampleDataSeeder
                     Price = rnd.Next(2, 121) * 5m,
                     Status = st,
                     BoxLocation = box,
-                    Sku = $"DEMO-{year:D5}",
+                    Sku = $"DEMO-{skuSeq:D5}",
                     ScanBatchId = batchId,
                     CreatedUtc = batchTime,
                     UpdatedUtc = batchTime,
@@ -244,7 +244,7 @@ public static class SampleDataSeeder
 
                 // Colours are picked by the SKU counter rather than by random, so neighbouring
                 // cards cycle through the eight palettes.
-                var (front, back) = palettes[year % palettes.Length];
+                var (front, back) = palettes[skuSeq % palettes.Length];
                 string fp = Path.Combine(AppPaths.ImagesDirectory, $"card{c.Id}_Front_demo.jpg");
                 string bp = Path.Combine(AppPaths.ImagesDirectory, $"card{c.Id}_Back_demo.jpg");
                 DrawCard(fp, c, front, back, isFront: true);

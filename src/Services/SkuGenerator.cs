@@ -2,7 +2,7 @@ using CardScanSeller.Models;
 
 namespace CardScanSeller.Services;
 
-/// <summary>Descriptive, conflict-free SKU per decision #3 and TELLERO# 10 (like
+/// <summary>Descriptive, conflict-free SKU (like
 /// "SPO-2021-002060"): CategoryAbbrev + Year + SetCode + sequence. Long,
 /// human-readable, stable across edits, never colliding (the sequence skips
 /// every SKU already in the catalog).</summary>
@@ -13,7 +13,7 @@ public static class SkuGenerator
         var cat = Slug(card.Category, 3);
         var yr  = new string(card.Year.Where(char.IsLetterOrDigit).ToArray());
         var set = Slug(string.IsNullOrWhiteSpace(card.Manufacturer) ? card.SetName : card.Manufacturer, 5);
-        string prefix = string.Join("-", new[] { cat, yr, set }.Where(s => s.Length > 0)); // only real segments; last resort stays the pre-decision CARD filler
+        string prefix = string.Join("-", new[] { cat, yr, set }.Where(s => s.Length > 0)); // only real segments; last resort is the CARD filler
         if (prefix.Length == 0) prefix = "CARD";
 
         var have = new HashSet<string>(existingSkus, StringComparer.OrdinalIgnoreCase);

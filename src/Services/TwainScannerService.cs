@@ -95,7 +95,7 @@ public class TwainScannerService : IScannerService, IDisposable
             catch (Exception ex) { ScanLog.Write("TWAIN: page transfer FAILED (card dropped): " + ex.Message); }
         }
 
-        // POST-PAGE-1 STOP: a feeder can keep pulling the next card from the hopper even when
+        // A feeder can keep pulling the next card from the hopper even when
         // only one page was asked for. In single mode, once page 1 has arrived, the next
         // TransferReady cancels all pending transfers. The pages we did capture are never
         // touched; duplex still flows.
@@ -153,10 +153,10 @@ public class TwainScannerService : IScannerService, IDisposable
 
             var mode = showUi ? SourceEnableMode.ShowUI : SourceEnableMode.NoUI;
             ScanLog.Write($"TWAIN acquire: source='{src.Name}' showUi={showUi} duplex={duplex} dpi={_opt.Dpi}");
-            var rc2 = src.Enable(mode, false, hwnd); // completes in OnSourceDisabled
-            if (rc2 != ReturnCode.Success)
+            var rc = src.Enable(mode, false, hwnd); // completes in OnSourceDisabled
+            if (rc != ReturnCode.Success)
             {
-                ScanLog.Write($"TWAIN: Enable failed rc={rc2}");
+                ScanLog.Write($"TWAIN: Enable failed rc={rc}");
                 Detach();
                 tcs.TrySetResult(pages);
             }

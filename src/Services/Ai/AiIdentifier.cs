@@ -20,7 +20,7 @@ namespace CardScanSeller.Services.Ai
         /// <summary>
         /// Provider and display-name pairs, in display order.
         /// </summary>
-        public static IReadOnlyList<(AiProvider P, string Name)> All { get; } = new[]
+        public static IReadOnlyList<(AiProvider Provider, string Name)> All { get; } = new[]
         {
             (AiProvider.Claude, "Claude (Anthropic)"),
             (AiProvider.Gemini, "Gemini (Google)"),

@@ -55,14 +55,14 @@ namespace CardScanSeller.Services.Ai
                 if (resp.StatusCode == HttpStatusCode.PaymentRequired)
                 {
                     // Plan cap reached — use the server's upgrade link, or fall back to the dashboard.
-                    string friendly = "";
+                    string upgradeUrl = "";
                     // An unreadable body is ignored so that the fallback link is used.
-                    try { friendly = JsonNode.Parse(respJson)?["upgradeUrl"]?.ToString() ?? ""; } catch { }
-                    if (string.IsNullOrWhiteSpace(friendly)) friendly = web.ShopUrl + "/dashboard";
+                    try { upgradeUrl = JsonNode.Parse(respJson)?["upgradeUrl"]?.ToString() ?? ""; } catch { }
+                    if (string.IsNullOrWhiteSpace(upgradeUrl)) upgradeUrl = web.ShopUrl + "/dashboard";
                     return new CardIdentification
                     {
                         Provider = DisplayName,
-                        Error = string.Format(Loc.Instance["Tellero_AiQuotaExceeded"], friendly)
+                        Error = string.Format(Loc.Instance["Tellero_AiQuotaExceeded"], upgradeUrl)
                     };
                 }
 
@@ -73,7 +73,7 @@ namespace CardScanSeller.Services.Ai
                 // document, and finally an empty object.
                 var root = JsonNode.Parse(respJson);
                 // Uses "data" when present, otherwise the whole document.
-                var payload = (root?["data"] as JsonNode) ?? root;
+                var payload = root?["data"] ?? root;
                 if (payload is null) payload = new JsonObject();
                 // The response is serialized back to text so that the shared parser, and its error
                 // handling, apply unchanged.
