@@ -281,11 +281,11 @@ public partial class SettingsWindow : Window
         {
             CatalogIo.BackupZip(dlg.FileName);
             ActivityLogger.Log(Models.ActivityType.Card, "Backup created", dlg.FileName, "OK");
-            MessageBox.Show(this, string.Format(L("Mv_BackupDone"), dlg.FileName), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, LF("Mv_BackupDone", dlg.FileName), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L("Mv_BackupFailed"), ex.Message), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, LF("Mv_BackupFailed", ex.Message), L("Data_Backup"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -306,7 +306,7 @@ public partial class SettingsWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L("Mv_RestoreFailed"), ex.Message), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, LF("Mv_RestoreFailed", ex.Message), L("Data_Restore"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -348,12 +348,12 @@ public partial class SettingsWindow : Window
             DataWasReset = true;
             ActivityLogger.Log(Models.ActivityType.Card, "Data reset", autoPath, "OK");
             MessageBox.Show(this,
-                string.IsNullOrWhiteSpace(autoPath) ? L("Set_ResetDone") : string.Format(L("Set_ResetDoneBackup"), autoPath),
+                string.IsNullOrWhiteSpace(autoPath) ? L("Set_ResetDone") : LF("Set_ResetDoneBackup", autoPath),
                 L("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, string.Format(L("Mv_RestoreFailed"), ex.Message),
+            MessageBox.Show(this, LF("Mv_RestoreFailed", ex.Message),
                 L("Set_ResetData"), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
